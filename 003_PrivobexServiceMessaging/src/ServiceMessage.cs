@@ -1,0 +1,12 @@
+using System;
+
+namespace Privobex.ServiceMessaging
+{
+    [Serializable]
+    public abstract class ServiceMessage
+    {
+        protected ServiceMessage()
+        {
+        }
+    }
+}

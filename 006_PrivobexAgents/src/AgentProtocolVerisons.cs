@@ -1,0 +1,15 @@
+namespace Privobex.Agents
+{
+    /// <summary>
+    /// Protocol versions for Privobex Agents.
+    /// </summary>
+    internal static class AgentProtocolVerisons
+    {
+        /// <summary>
+        /// Generation one protocol; values are spaced a thousand apart, leaving room between
+        /// generations.
+        /// </summary>
+        public const int Agent1 = 1000;
+        public const int Agent2 = 2000;
+    }
+}
