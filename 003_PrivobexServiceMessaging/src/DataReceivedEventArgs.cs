@@ -2,7 +2,7 @@ using System;
 
 namespace Privobex.ServiceMessaging
 {
-    internal sealed class DataReceivedEventArgs : EventArgs
+    public sealed class DataReceivedEventArgs : EventArgs
     {
         public DataReceivedEventArgs(Guid id, byte[] data)
         {

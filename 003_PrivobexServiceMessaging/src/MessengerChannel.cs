@@ -7,7 +7,7 @@ using System.IO.Pipes;
 
 namespace Privobex.ServiceMessaging
 {
-    internal abstract class MessengerChannel : IDisposable
+    public abstract class MessengerChannel : IDisposable
     {
         protected MessengerChannel()
         {

@@ -8,7 +8,7 @@ using Privobex.IO;
 
 namespace Privobex.ServiceMessaging
 {
-    internal sealed class MessengerClient : IDisposable
+    public sealed class MessengerClient : IDisposable
     {
         private readonly MessengerChannel channel;
         private readonly byte[] key;

@@ -5,7 +5,7 @@ using Privobex.Diagnostics;
 
 namespace Privobex.ServiceMessaging
 {
-    internal abstract class MessengerListener : IDisposable
+    public abstract class MessengerListener : IDisposable
     {
         private readonly Func<EncryptionKey> getKey;
         private readonly List<MessengerClient> clients = new List<MessengerClient>();

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Privobex.ServiceMessaging
 {
-    internal sealed class PipeMessengerListener : MessengerListener
+    public sealed class PipeMessengerListener : MessengerListener
     {
         public PipeMessengerListener(string pipeName, Func<EncryptionKey> getKey) : base(getKey)
         {
