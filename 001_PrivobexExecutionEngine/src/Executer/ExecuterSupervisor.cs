@@ -82,9 +82,10 @@ namespace Privobex.ExecutionEngine.Executer
 
                 foreach (var thread in this.threads)
                 {
-                    // Only direct children of the awaiter count. A null id matches all of them;
+                    // Only direct children of the awaiter that no await statement has taken yet
+                    // count. A null id matches all of them;
                     // otherwise ids compare case-insensitively, so "Worker" matches "worker".
-                    if (ReferenceEquals(thread.Parent, awaiterInfo))
+                    if (ReferenceEquals(thread.Parent, awaiterInfo) && !thread.Awaited)
                     {
                         if (id == null || string.Equals(id, thread.Id, StringComparison.OrdinalIgnoreCase))
                             awaitable.Add(thread);

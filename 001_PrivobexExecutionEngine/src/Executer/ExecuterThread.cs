@@ -594,7 +594,7 @@ namespace Privobex.ExecutionEngine.Executer
                     if (!string.IsNullOrWhiteSpace(value))
                     {
                         var temp = await this.EvaluateExpressionAsync(value, context).ConfigureAwait(false);
-                        if (temp.ValueType != RuntimeValue.RuntimeType.Text)
+                        if (temp.ValueType != RuntimeValueType.Scalar)
                             throw new ExecutionFailureException($"Invalid value for \"{key}\" in execution directive statement; expected a text value but received \"{temp}\".");
 
                         return temp.AsString();
@@ -912,6 +912,7 @@ namespace Privobex.ExecutionEngine.Executer
             }
 
             var tasks = awaitableThreads.Select(t => t.Task).ToList();
+            awaitableThreads.ForEach(t => t.Awaited = true);
             try
             {
                 this.currentProgressReporter = () => new StatementProgress(null, null, true);

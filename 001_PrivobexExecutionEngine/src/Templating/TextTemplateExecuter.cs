@@ -17,7 +17,7 @@ using Privobex.ExecutionEngine.Variables;
 
 namespace Privobex.ExecutionEngine.Templating
 {
-    internal sealed class TextTemplateExecuter : IExecutionHostEnvironment
+    public sealed class TextTemplateExecuter : IExecutionHostEnvironment
     {
         private readonly TextTemplateEnvironment environment;
         private readonly ScopedStatementBlock script;

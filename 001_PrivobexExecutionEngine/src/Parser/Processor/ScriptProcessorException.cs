@@ -2,6 +2,7 @@
  * Exception with a message and an optional script line number, null when none is given.
  */
 using System;
+using Privobex.ExecutionEngine.Parser.Tokenizer;
 
 namespace Privobex.ExecutionEngine.Parser.Processor
 {
@@ -11,6 +12,11 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             : base(message)
         {
             this.LineNumber = lineNumber;
+        }
+
+        public ScriptProcessorException(string message, Token token)
+            : this(message, token?.LineNumber)
+        {
         }
 
         public int? LineNumber { get; }

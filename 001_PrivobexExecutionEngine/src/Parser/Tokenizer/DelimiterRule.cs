@@ -16,15 +16,15 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
         /// <summary>
         /// Moves into targetState, optionally leaving the current state first.
         /// </summary>
-        public static DelimiterRule Enter(Delimiter delimiter, TokenType delimiterToken, TokenizerState targetState, TokenType? symbolToken = null, bool exitCurrentState = false)
+        public static DelimiterRule Enter(Delimiter delimiter, TokenType delimiterToken, TokenizerState targetState, TokenType? tokenNameOverride = null, bool includeToken = false)
         {
             return new DelimiterRule
             {
                 Delimiter = delimiter,
                 DelimiterToken = delimiterToken,
                 TargetState = targetState,
-                SymbolToken = symbolToken,
-                ExitState = exitCurrentState
+                SymbolToken = tokenNameOverride,
+                ExitState = includeToken
             };
         }
         /// <summary>

@@ -9,11 +9,11 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
 {
     internal sealed class OverrideStateChangeRule : TokenEvaluationRule
     {
-        public OverrideStateChangeRule(TokenEvaluationRule rule, TokenizerState? targetState = null, bool exitCurrentState = false)
+        public OverrideStateChangeRule(TokenEvaluationRule rule, TokenizerState? targetState = null, bool includeToken = false)
         {
             this.Rule = rule;
             this.TargetState = targetState;
-            this.ExitCurrentState = exitCurrentState;
+            this.ExitCurrentState = includeToken;
         }
 
         public TokenEvaluationRule Rule { get; }

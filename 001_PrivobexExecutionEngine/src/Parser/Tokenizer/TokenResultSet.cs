@@ -8,7 +8,7 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
 {
     internal sealed class TokenResultSet
     {
-        public TokenResultSet(IEnumerable<Token> tokens, TokenizerState? targetState, bool exitState)
+        public TokenResultSet(IEnumerable<Token> tokens, TokenizerState? targetState = null, bool exitState = false)
         {
             this.Tokens = tokens;
             this.TargetState = targetState;
