@@ -69,13 +69,13 @@ template Hello<$who, out $reply, $greeting = Hi> { set $reply = $greeting $who; 
 call Hello(who: Bob, reply => $answer);
 if $answer == ""Hi Bob"" && $(%map.n) != 3 { Greet $answer (To: $(%map[k])); } else { fail; }
 try { throw oops; } catch { Log-Information caught; }
-with async = w { set $g = child; Log-Information in child; }
 for server web1 { Log-Information context; }
+with async = w { set $g = child; Log-Information in child; }
 await w;
 Log-Warning done $g;
 ", out var status);
             Assert.Equal(ExecutionStatus.Warning, status);
-            Assert.Equal(new[] { "item a", "item c", "oops", "caught", "in child", "context", "done child" }, host.Logs.Select(l => l.Item2));
+            Assert.Equal(new[] { "item a", "item c", "oops", "caught", "context", "in child", "done child" }, host.Logs.Select(l => l.Item2));
             var action = Assert.Single(host.Actions);
             Assert.Equal("Greet", action.ActionName.FullName);
             Assert.Equal("$(%map[k])", action.Arguments["to"]);

@@ -9,7 +9,7 @@ using Privobex.IO;
 /// </summary>
 [Serializable]
 [Undisclosed]
-public abstract class LocalFileOperationsExecuter : IFileOperationsExecuter
+public abstract class LocalFileOperationsExecuter : ILinuxFileOperationsExecuter
 {
     public abstract string GetBaseWorkingDirectory();
 
@@ -299,6 +299,19 @@ public abstract class LocalFileOperationsExecuter : IFileOperationsExecuter
     public Task CopyFileAsync(string sourcePath, string targetPath, bool overwrite)
     {
         this.CopyFile(sourcePath, targetPath, overwrite);
+        return CompletedTask;
+    }
+
+    // POSIX modes, through LinuxFileOperations; on Windows these throw PlatformNotSupportedException.
+    public Task<Stream> OpenFileAsync(string path, FileMode fileMode, FileAccess fileAccess, int posixFileMode) => Task.FromResult(LinuxFileOperations.OpenFile(path, fileMode, fileAccess, posixFileMode));
+    public Task CreateDirectoryAsync(string path, int posixFileMode)
+    {
+        LinuxFileOperations.CreateDirectory(path, posixFileMode);
+        return CompletedTask;
+    }
+    public Task SetFileModeAsync(string path, int posixFileMode)
+    {
+        LinuxFileOperations.SetFileMode(path, posixFileMode);
         return CompletedTask;
     }
 }

@@ -5,7 +5,7 @@ namespace Privobex
     /// <summary>
     /// Small helpers shared by all parts.
     /// </summary>
-    public static class AH
+    public static partial class AH
     {
         public static int GetHashCode(byte[] data)
         {
