@@ -12,7 +12,7 @@ namespace Privobex.Agents
     /// disposing the outermost one releases the socket as well.
     /// </summary>
     [SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", Justification = "ProtocolReader and ProtocolWriter dispose streams, and all streams are this.Stream or these yet again, so it's OK.")]
-    internal sealed class ServerConnection : AgentConnection
+    internal sealed partial class ServerConnection : AgentConnection
     {
         private bool disposed;
         private MessageFormatter messageFormatter = new MessageFormatter.StandardMessageFormatter();
@@ -206,7 +206,7 @@ namespace Privobex.Agents
             // error.
             if (length == 0)
             {
-                this.OnDisconnected(expected: true);
+                this.OnDisconnected(graceful: true);
                 return null;
             }
             else if (length != headerBytes.Length)

@@ -29,7 +29,7 @@ internal static class CommandResponseProcessor
         // disposal ends it silently.
         while (connection.IsConnected)
         {
-            AgentMessageContainer container;
+            AgentMessage container;
             try
             {
                 container = await connection.ReceiveMessageAsync().ConfigureAwait(false);

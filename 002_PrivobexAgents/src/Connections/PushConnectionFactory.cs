@@ -20,7 +20,7 @@ namespace Privobex.Agents.Connections
             {
                 // The TcpClient rides along as the task's AsyncState so the connect callback can
                 // recover it without a closure.
-                var tcs = new TaskCompletionSource<PushServerConnection>(tcpClient);
+                var tcs = new TaskCompletionSource<ServerConnection>(tcpClient);
                 tcpClient.BeginConnect(client.Endpoint.HostName, client.Endpoint.Port, this.HandleEndConnect, tcs);
                 var connection = await tcs.Task.ConfigureAwait(false);
                 await connection.SendHandshakeAsync(client.Endpoint).ConfigureAwait(false);
@@ -57,14 +57,14 @@ namespace Privobex.Agents.Connections
 
         private void HandleEndConnect(IAsyncResult result)
         {
-            var tcs = (TaskCompletionSource<PushServerConnection>)result.AsyncState!;
+            var tcs = (TaskCompletionSource<ServerConnection>)result.AsyncState!;
             // AsyncState here is the TcpClient passed to the TaskCompletionSource constructor in
             // OpenConnectionAsync.
             var tcpClient = (TcpClient)tcs.Task.AsyncState!;
             try
             {
                 tcpClient.EndConnect(result);
-                tcs.TrySetResult(new PushServerConnection(tcpClient.GetStream()));
+                tcs.TrySetResult(new ServerConnection(tcpClient.GetStream()));
             }
             catch (Exception ex)
             {

@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Privobex.Agents;
+using Privobex.Agents.Commands;
+using Privobex.Agents.Connections;
+using Privobex.ServiceMessaging;
+using Xunit;
+
+namespace Privobex.Tests
+{
+    public sealed class AgentProtocolTests : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly CancellationTokenSource stop = new CancellationTokenSource();
+
+        public AgentProtocolTests() => this.listener.Start();
+        private int Port => ((IPEndPoint)this.listener.LocalEndpoint).Port;
+
+        public void Dispose()
+        {
+            this.stop.Cancel();
+            this.listener.Stop();
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task RunsCommandsOnTheAgentStandIn(bool aes)
+        {
+            var key = aes ? EncryptionKey.Generate().Data : null;
+            _ = new AgentStandIn.AgentStandIn(key, "/agent/temp").ListenAsync(this.listener, this.stop.Token);
+
+            var client = new PrivobexAgentClientBase(new AgentEndpoint("localhost", this.Port, key), AgentType.Otter, "test");
+            using var connection = (ServerConnection)await new PushConnectionFactory().OpenConnectionAsync(client, false, "user", null);
+            Assert.Equal(2000, connection.ProtocolVersion);
+            Assert.Equal(new Version(50, 0, 0, 0), connection.ServerVersion);
+
+            Assert.Equal("/agent/temp", await connection.ExecuteCommandAsync(new GetTempPathCommand(), AgentType.Otter));
+            var status = await connection.ExecuteCommandAsync(new GetStatusCommand(), AgentType.Otter);
+            Assert.NotEmpty(status.Files);
+            Assert.Equal(64, status.ContentDigest.Length);
+            var environment = await connection.ExecuteCommandAsync(new GetAgentEnvironmentInfoCommand(), AgentType.Otter);
+            Assert.Equal("/agent/temp", environment.TempPath);
+
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => connection.ExecuteCommandAsync(new FileSetLengthCommand { FileId = Guid.NewGuid(), Length = 1 }, AgentType.Otter, default));
+            Assert.Contains("is not open", ex.Message);
+        }
+
+        [Fact]
+        public async Task RefusedHandshakeAndDroppedConnectionFail()
+        {
+            var client = new PrivobexAgentClientBase(new AgentEndpoint("localhost", this.Port), AgentType.Otter);
+            var refusing = Task.Run(async () => { using var c = await this.listener.AcceptTcpClientAsync(); c.GetStream().WriteByte(9); });
+            var refused = await Assert.ThrowsAsync<AgentConnectionException>(() => new PushConnectionFactory().OpenConnectionAsync(client, false, null, null));
+            Assert.Equal(AgentConnectionError.ConnectionLost, refused.Error);
+            await refusing;
+
+            // answers the handshake as a protocol 1000 agent, then drops the connection on the first request
+            var dropping = Task.Run(async () =>
+            {
+                using var c = await this.listener.AcceptTcpClientAsync();
+                var s = c.GetStream();
+                await s.ReadExactlyAsync(new byte[24]);
+                s.WriteByte((byte)AgentEncryptionMode.Raw);
+                foreach (var value in new[] { 7, 42, 0, 0, 0 })
+                    await s.WriteAsync(BitConverter.GetBytes(value));
+                await s.ReadExactlyAsync(new byte[4]);
+            });
+            using var connection = (ServerConnection)await new PushConnectionFactory().OpenConnectionAsync(client, false, null, null);
+            Assert.Equal(7, connection.SessionId);
+            var dropped = await Assert.ThrowsAsync<AgentConnectionException>(() => connection.ExecuteCommandAsync(new GetTempPathCommand(), AgentType.Otter));
+            Assert.Equal(AgentConnectionError.ConnectionDropped, dropped.Error);
+            Assert.False(connection.IsConnected);
+            await dropping;
+        }
+    }
+}
