@@ -147,7 +147,7 @@ namespace Privobex.Agents
     {
         event EventHandler<ProcessDataReceivedEventArgs> OutputDataReceived;
         event EventHandler<ProcessDataReceivedEventArgs> ErrorDataReceived;
-        event EventHandler ProcessExited;
+        event EventHandler Exited;
 
         /// <summary>
         /// Null while the process runs.
@@ -155,7 +155,7 @@ namespace Privobex.Agents
         int? ExitCode { get; }
         void Start();
         void Terminate();
-        void Wait();
+        void Wait(CancellationToken cancellationToken);
         Task WaitAsync(CancellationToken cancellationToken);
     }
 
