@@ -109,7 +109,7 @@ namespace Privobex.Agents.PowerShell
 
         private Runspace CreateRunspace()
         {
-            var runspace = RunspaceFactory.CreateRunspace(this.connectionInfo.WSManConnectionInfo);
+            var runspace = this.connectionInfo.CreateRunspace();
             runspace.Open();
             return runspace;
         }

@@ -33,7 +33,7 @@ namespace Privobex.Agents.PowerShell
             if (connectionInfo == null)
                 throw new ArgumentNullException(nameof(connectionInfo));
 
-            var runspace = RunspaceFactory.CreateRunspace(connectionInfo.WSManConnectionInfo);
+            var runspace = connectionInfo.CreateRunspace();
             try
             {
                 runspace.Open();

@@ -34,6 +34,13 @@ namespace Privobex.Agents.PowerShell
             return Create(new Uri("http://" + hostName + ":5985/wsman"), userName, password, tempPath, timeout);
         }
 
+        /// <summary>
+        /// A runspace on this machine instead of a WSMan endpoint, for running the same code paths
+        /// without a remote host (it needs the PowerShell SDK at run time).
+        /// </summary>
+        internal static PowerShellConnectionInfo CreateLocal(string tempPath, TimeSpan timeout) => new PowerShellConnectionInfo(null, tempPath, timeout);
+        internal Runspace CreateRunspace() => this.WSManConnectionInfo == null ? RunspaceFactory.CreateRunspace() : RunspaceFactory.CreateRunspace(this.WSManConnectionInfo);
+
         public static PowerShellConnectionInfo Create(Uri uri, string tempPath) => Create(uri, null, null, tempPath);
         public static PowerShellConnectionInfo Create(Uri uri, string tempPath, TimeSpan timeout) => Create(uri, null, null, tempPath, timeout);
         public static PowerShellConnectionInfo Create(Uri uri, string userName, SecureString password, string tempPath) => Create(uri, userName, password, tempPath, new TimeSpan(0, 30, 0));
