@@ -34,8 +34,7 @@ namespace TordeLin.Data
                 {
                     case nameof(this.ConnectionString): return this.ConnectionStringErrorMessage();
                     case nameof(this.DatabaseName):
-                        // A null DatabaseName reaches Regex.IsMatch here.
-                        if (!SqlConformingNameRegex.IsMatch(this.DatabaseName))
+                        if (!SqlConformingNameRegex.IsMatch(this.DatabaseName ?? string.Empty))
                             return "Invalid characters in database name.";
                         break;
                 }
@@ -49,7 +48,7 @@ namespace TordeLin.Data
             // While SQL Express installation is selected, the stored string is ignored and a fixed
             // local instance is returned.
             get => this.installSqlExpress  ? @"Data Source=localhost\Privobex; Integrated Security=True;" : this.connectionString;
-            set => this.SetValueWithDependent(ref this.connectionString, value, nameof(this.InstallToSqlInstance), nameof(ConnectionString));
+            set => this.SetValueWithDependents(ref this.connectionString, value, nameof(this.InstallToSqlInstance), nameof(ConnectionString));
         }
         public string SanitizedConnectionString
         {
@@ -89,7 +88,7 @@ namespace TordeLin.Data
         public bool InstallSqlExpress
         {
             get => this.installSqlExpress;
-            set => this.SetValueWithDependents(ref this.installSqlExpress, value, nameof(this.InstallToSqlInstance), nameof(this.DoNotInstallSqlExpress), nameof(this.InstallSqlExpress));
+            set => this.SetValueWithDependents(ref this.installSqlExpress, value, nameof(this.InstallToSqlInstance), nameof(this.DoNotInstallSqlExpress), nameof(this.InstallSqlExpress), nameof(this.ConnectionString));
         }
         public bool CeipEnabled
         {

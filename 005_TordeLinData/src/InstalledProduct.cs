@@ -356,7 +356,7 @@ SELECT CASE WHEN EXISTS(SELECT * FROM [NuGetPackages]) THEN ''True'' ELSE ''Fals
         }
         private static UniversalPackageVersion GetDefaultVersionToInstall(IEnumerable<UniversalPackageVersion> allVersions)
         {
-            // Highest version with no prerelease tag; throws when there is no such version.
+            // Highest version with no prerelease tag; null when there is no such version.
             return allVersions.Where(v => v.Prerelease == null).Max();
         }
         /// <summary>
@@ -381,13 +381,11 @@ SELECT CASE WHEN EXISTS(SELECT * FROM [NuGetPackages]) THEN ''True'' ELSE ''Fals
                 if (this.Product.Name == "BuildMaster")
                 {
                     var maybeVersion = this.VersionToInstall;
-                    // Major and Minor are checked separately, so 7.0 counts as below 6.2 here; the
-                    // same pattern applies to the installed version check below.
-                    if (maybeVersion == null || maybeVersion.Major < 6 || maybeVersion.Minor < 2)
+                    if (maybeVersion == null || maybeVersion < new UniversalPackageVersion(6, 2, 0))
                         return false;
 
                     var installedVersion = this.InstalledVersion;
-                    if (installedVersion.Major >= 6 && installedVersion.Minor >= 2)
+                    if (installedVersion >= new UniversalPackageVersion(6, 2, 0))
                         return false;
 
                     // Only targets above 6.1.24 are blocked.
@@ -406,7 +404,7 @@ SELECT CASE WHEN EXISTS(SELECT * FROM [NuGetPackages]) THEN ''True'' ELSE ''Fals
                     return false;
 
                 var installedVersion = this.InstalledVersion;
-                if (installedVersion.Major >= 6 && installedVersion.Minor >= 2)
+                if (installedVersion >= new UniversalPackageVersion(6, 2, 0))
                     return false; // already upgraded, not the option
 
                 var maybeVersion = this.VersionToInstall;
@@ -428,11 +426,11 @@ SELECT CASE WHEN EXISTS(SELECT * FROM [NuGetPackages]) THEN ''True'' ELSE ''Fals
                 if (this.Product.Name == "ProGet")
                 {
                     var maybeVersion = this.VersionToInstall;
-                    if (maybeVersion == null || maybeVersion.Major < 5 || maybeVersion.Minor < 3)
+                    if (maybeVersion == null || maybeVersion < new UniversalPackageVersion(5, 3, 0))
                         return false;
 
                     var installedVersion = this.InstalledVersion;
-                    if (installedVersion.Major >= 5 && installedVersion.Minor >= 3)
+                    if (installedVersion >= new UniversalPackageVersion(5, 3, 0))
                         return false;
 
                     return this.HasLegacyFeatures;
@@ -450,7 +448,7 @@ SELECT CASE WHEN EXISTS(SELECT * FROM [NuGetPackages]) THEN ''True'' ELSE ''Fals
                     return false;
 
                 var installedVersion = this.InstalledVersion;
-                if (installedVersion.Major >= 5 && installedVersion.Minor >= 3)
+                if (installedVersion >= new UniversalPackageVersion(5, 3, 0))
                     return false; // already upgraded, not the option
 
                 var maybeVersion = this.VersionToInstall;

@@ -56,7 +56,7 @@ namespace TordeLin.Pages
                 get { return this.isEnabling; }
                 // Raises change notifications for both properties, so the buttons bound to
                 // IsNotEnabling update too.
-                set { this.SetValueWithDependent(ref this.isEnabling, value, nameof(this.IsNotEnabling), nameof(this.IsEnabling)); }
+                set { this.SetValueWithDependents(ref this.isEnabling, value, nameof(this.IsNotEnabling), nameof(this.IsEnabling)); }
             }
             public bool IsNotEnabling => !this.IsEnabling;
         }
