@@ -139,8 +139,8 @@ namespace Privobex.Tests
                 Assert.True(result.Succeeded);
                 var log = new StringWriter();
                 RompDeploymentEngine.WriteExecutionLog(result.ExecutionId.Value, log);
-                Assert.Contains("INFORMATION: Installing to " + Path.Combine(Root, "target"), log.ToString());
-                Assert.Contains("INFORMATION: done", log.ToString());
+                Assert.Contains("INFO: Installing to " + Path.Combine(Root, "target"), log.ToString());
+                Assert.Contains("INFO: done", log.ToString());
             }
 
             await InstalledApps.Instance.RefreshAsync(V("1.0.0"));
@@ -156,7 +156,7 @@ namespace Privobex.Tests
                 new ErrorReport(result).WriteToZip(zip);
                 using var archive = new ZipArchive(new MemoryStream(zip.ToArray()));
                 var log = new StreamReader(archive.GetEntry("execution.log").Open()).ReadToEnd();
-                Assert.Contains("INFORMATION: starting", log);
+                Assert.Contains("INFO: starting", log);
                 Assert.Contains("ERROR: The operation Ensure-Thing is not available", log);
             }
         }

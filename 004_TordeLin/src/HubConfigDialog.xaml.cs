@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using TordeLin.Configuration;
@@ -15,6 +16,9 @@ namespace TordeLin
         public HubConfigDialog()
         {
             this.InitializeComponent();
+            this.txtFeed.Text = TordeLinConfig.Instance.PackageSource;
+            this.ddlLanguage.ItemsSource = HubCultureInfo.All;
+            this.ddlLanguage.SelectedItem = HubCultureInfo.All.FirstOrDefault(c => c.Name == TordeLinConfig.Instance.Culture) ?? HubCultureInfo.All[0];
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)

@@ -108,24 +108,27 @@ namespace TordeLin.Installer
                 if (!File.Exists(scriptPath))
                     throw new FileNotFoundException("The package has no install.script.", scriptPath);
 
+                // an upgrade keeps the installed product's location and database
                 var settings = InstallSettings.Instance;
+                var installed = this.product as InstalledProduct;
+                var targetDirectory = installed?.TargetPath ?? settings.TargetDirectory;
                 var variables = new Dictionary<string, string>
                 {
                     ["PackagePath"] = this.workPath,
-                    ["TargetDirectory"] = settings.TargetDirectory,
-                    ["ConnectionString"] = settings.ConnectionString,
-                    ["DatabaseName"] = settings.DatabaseName,
+                    ["TargetDirectory"] = targetDirectory,
+                    ["ConnectionString"] = installed?.ConnectionString ?? settings.ConnectionString,
+                    ["DatabaseName"] = installed?.DatabaseName ?? settings.DatabaseName,
                     ["UseIIS"] = settings.UseIIS.ToString().ToLowerInvariant(),
                     ["CeipEnabled"] = settings.CeipEnabled.ToString().ToLowerInvariant()
                 };
 
                 this.StartFakeProgress(TimeSpan.FromMinutes(2));
-                var result = await RompDeploymentEngine.ExecuteAsync(this.product.Name, "Install", await File.ReadAllTextAsync(scriptPath).ConfigureAwait(false), variables).ConfigureAwait(false);
+                var result = await RompDeploymentEngine.ExecuteAsync(this.product.Name, installed != null ? "Upgrade" : "Install", await File.ReadAllTextAsync(scriptPath).ConfigureAwait(false), variables).ConfigureAwait(false);
                 if (result.Succeeded)
                 {
                     using var registry = PackageRegistry.GetRegistry(false);
                     await registry.LockAsync().ConfigureAwait(false);
-                    await registry.RegisterPackageAsync(new RegisteredPackage { Group = InstalledApps.PackageGroup, Name = this.product.Product.RegistryKeyName, Version = this.product.VersionToInstall.ToString(), InstallPath = settings.TargetDirectory }).ConfigureAwait(false);
+                    await registry.RegisterPackageAsync(new RegisteredPackage { Group = InstalledApps.PackageGroup, Name = this.product.Product.RegistryKeyName, Version = this.product.VersionToInstall.ToString(), InstallPath = targetDirectory }).ConfigureAwait(false);
                     await registry.UnlockAsync().ConfigureAwait(false);
                 }
 
@@ -152,6 +155,78 @@ namespace TordeLin.Installer
             catch (IOException)
             {
             }
+        }
+    }
+}
+
+namespace TordeLin.Installer
+{
+    /// <summary>
+    /// Uninstalls a product: runs the uninstall.script of its installed version's package, when
+    /// the feed has that package and it has the script, then removes the product from the
+    /// registry of installed packages.
+    /// </summary>
+    public sealed class ProductUninstaller : InstallOperation
+    {
+        private readonly InstallableProduct product;
+
+        public ProductUninstaller(InstallableProduct product) => this.product = product ?? throw new ArgumentNullException(nameof(product));
+
+        public async Task<RompExecutionResult> UninstallAsync()
+        {
+            this.CurrentOperation = $"Uninstalling {this.product.Name}...";
+            var installed = this.product as InstalledProduct;
+            var result = new RompExecutionResult(null, Privobex.ExecutionEngine.ExecutionStatus.Normal, null);
+            try
+            {
+                var package = InstalledApps.ReadFeed(TordeLinConfig.Instance.PackageSource)
+                    .FirstOrDefault(p => p.Name.Equals(this.product.Name, StringComparison.OrdinalIgnoreCase) && p.Version == installed?.InstalledVersion);
+                if (package.Path != null)
+                {
+                    using var zip = ZipFile.OpenRead(package.Path);
+                    var entry = zip.GetEntry("uninstall.script");
+                    if (entry != null)
+                    {
+                        using var reader = new StreamReader(entry.Open());
+                        var variables = new Dictionary<string, string> { ["TargetDirectory"] = installed?.TargetPath, ["ConnectionString"] = installed?.ConnectionString, ["DatabaseName"] = installed?.DatabaseName };
+                        result = await RompDeploymentEngine.ExecuteAsync(this.product.Name, "Uninstall", await reader.ReadToEndAsync().ConfigureAwait(false), variables).ConfigureAwait(false);
+                    }
+                }
+
+                if (result.Succeeded)
+                {
+                    using var registry = PackageRegistry.GetRegistry(false);
+                    await registry.LockAsync().ConfigureAwait(false);
+                    await registry.UnregisterPackageAsync(InstalledApps.PackageGroup, this.product.Product.RegistryKeyName).ConfigureAwait(false);
+                    await registry.UnlockAsync().ConfigureAwait(false);
+                }
+
+                return result;
+            }
+            catch (Exception ex)
+            {
+                return new RompExecutionResult(result.ExecutionId, Privobex.ExecutionEngine.ExecutionStatus.Fault, ex);
+            }
+        }
+    }
+
+    public static class OfflineInstaller
+    {
+        /// <summary>
+        /// Copies a product's package from the feed into a folder, which an offline machine can
+        /// then use as its package source.
+        /// </summary>
+        public static string CopyPackage(string productName, Privobex.UPack.UniversalPackageVersion version, string targetFolder)
+        {
+            var package = InstalledApps.ReadFeed(TordeLinConfig.Instance.PackageSource)
+                .FirstOrDefault(p => p.Name.Equals(productName, StringComparison.OrdinalIgnoreCase) && p.Version == version);
+            if (package.Path == null)
+                throw new FileNotFoundException($"{productName} {version} is not in the package feed.");
+
+            Directory.CreateDirectory(targetFolder);
+            var target = Path.Combine(targetFolder, Path.GetFileName(package.Path));
+            File.Copy(package.Path, target, true);
+            return target;
         }
     }
 }

@@ -70,7 +70,7 @@ namespace Privobex.Romp
             {
                 var output = Compiler.CompileText(script);
                 foreach (var error in output.Errors)
-                    log.Add($"{(error.Level == ScriptErrorLevel.Error ? "ERROR" : "WARN")}: {error}");
+                    log.Add((error.Level == ScriptErrorLevel.Error ? "ERROR" : "WARN") + ": " + error);
 
                 if (output.Script != null)
                 {
@@ -146,7 +146,7 @@ namespace Privobex.Romp
                 if (level == LogLevel.Debug)
                     return;
                 lock (this.log)
-                    this.log.Add($"{level.ToString().ToUpperInvariant()}: {message}");
+                    this.log.Add((level == LogLevel.Information ? "INFO" : level == LogLevel.Warning ? "WARN" : "ERROR") + ": " + message);
             }
         }
     }

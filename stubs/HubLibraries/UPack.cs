@@ -171,6 +171,13 @@ namespace Privobex.UPack.Packaging
             await File.WriteAllTextAsync(Path.Combine(this.path, "installedPackages.json"), JsonSerializer.Serialize(packages)).ConfigureAwait(false);
         }
 
+        public async Task UnregisterPackageAsync(string group, string name)
+        {
+            var packages = (await this.GetInstalledPackagesAsync().ConfigureAwait(false))
+                .Where(p => !string.Equals(p.Group, group, StringComparison.OrdinalIgnoreCase) || !string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
+            await File.WriteAllTextAsync(Path.Combine(this.path, "installedPackages.json"), JsonSerializer.Serialize(packages)).ConfigureAwait(false);
+        }
+
         public void Dispose() => this.UnlockAsync();
     }
 }

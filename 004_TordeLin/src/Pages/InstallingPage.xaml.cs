@@ -54,7 +54,7 @@ namespace TordeLin.Pages
                     }
                     catch (Exception ex)
                     {
-                        MessageBox.Show("SQL Express could not be installed automatically: " + ex.Message, Resources.TordeLin, MessageBoxButton.OK, MessageBoxImage.Error);
+                        MessageBox.Show("SQL Express could not be installed automatically: " + ex.Message, Properties.Resources.TordeLin, MessageBoxButton.OK, MessageBoxImage.Error);
                         // On SQL failure the user returns to configuration and no product install
                         // is attempted.
                         MainWindow.SetPage(new ConfigureInstallPage());
@@ -114,7 +114,7 @@ namespace TordeLin.Pages
                     var exeName = Environment.Is64BitOperatingSystem ? "SQLEXPR_x64_ENU.exe" : "SQLEXPR32_x86_ENU.exe";
                     var exePath = Path.Combine(tempPath, exeName);
 
-                    this.CurrentOperation = string.Format(Resources.DownloadingSqlExpress, sqlVersion);
+                    this.CurrentOperation = string.Format(Properties.Resources.DownloadingSqlExpress, sqlVersion);
                     var request = WebRequest.CreateHttp("https://s3.amazonaws.com/cdn.privobex.com/downloads/sql/" + sqlVersion + "/" + exeName);
                     // Disables buffering of the whole response so download progress reflects the
                     // bytes as they arrive.
@@ -126,7 +126,7 @@ namespace TordeLin.Pages
                         await this.DownloadWithProgressAsync(responseStream, tempStream, response.ContentLength);
                     }
 
-                    this.CurrentOperation = string.Format(Resources.InstallingSqlExpress, sqlVersion);
+                    this.CurrentOperation = string.Format(Properties.Resources.InstallingSqlExpress, sqlVersion);
                     this.IndeterminateProgress = false;
                     // The installer reports no progress, so progress is simulated over ten
                     // minutes.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
-using TordeLin.Communications;
 using TordeLin.Data;
 using TordeLin.Pages.Offline;
 using TordeLin.Properties;
@@ -77,7 +76,7 @@ namespace TordeLin.Pages
             var button = (FrameworkElement)e.Source;
             var product = (InstallableProduct)button.DataContext;
 
-            if (MessageBox.Show(string.Format(Resources.UninstallAreYouSure, product.Name), Resources.Uninstall, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+            if (MessageBox.Show(string.Format(Properties.Resources.UninstallAreYouSure, product.Name), Properties.Resources.Uninstall, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
                 MainWindow.SetPage(new UninstallingPage(product));
             }
