@@ -147,6 +147,8 @@ namespace Privobex.Tests
             var installed = Assert.Single(InstalledApps.Instance.Installed);
             Assert.Equal(V("6.0.1"), installed.InstalledVersion);
             Assert.Equal("Otter", Assert.Single(InstalledApps.Instance.Available).Name);
+            Assert.True(File.Exists(OfflineInstaller.CopyPackage("ProGet", V("6.0.1"), Path.Combine(Root, "offline"))));
+            Assert.Throws<FileNotFoundException>(() => OfflineInstaller.CopyPackage("ProGet", V("9.0.0"), Path.Combine(Root, "offline")));
 
             using (var installer = new ProductInstaller(InstalledApps.Instance.Available.First()))
             {
@@ -159,6 +161,10 @@ namespace Privobex.Tests
                 Assert.Contains("INFO: starting", log);
                 Assert.Contains("ERROR: The operation Ensure-Thing is not available", log);
             }
+
+            Assert.True((await new ProductUninstaller(installed).UninstallAsync()).Succeeded);
+            await InstalledApps.Instance.RefreshAsync(V("1.0.0"));
+            Assert.False(InstalledApps.Instance.AnyInstalled);
         }
 
         private static void WritePackage(string path, string script)
