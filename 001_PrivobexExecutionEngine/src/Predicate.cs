@@ -27,42 +27,40 @@ namespace Privobex.ExecutionEngine
         public override string ToString() => this.Value;
     }
 
-    public sealed class EqualityPredicate : Predicate
+    /// <summary>
+    /// Compares two values written on either side of an operator.
+    /// </summary>
+    public abstract class ComparisonPredicate : Predicate
     {
-        public EqualityPredicate(string value1, string value2)
+        private protected ComparisonPredicate(string value1, string value2)
         {
             this.Value1 = value1 ?? string.Empty;
             this.Value2 = value2 ?? string.Empty;
         }
         public string Value1 { get; }
         public string Value2 { get; }
-        internal override ValueTask<bool> EvaluateAsync(ExecuterThread executer) => executer.EvaluateAsync(this);
+        private protected abstract string Operator { get; }
         internal override void Write(ScriptWriter writer)
         {
             WriteValue(writer, this.Value1);
-            writer.Write(" == ");
+            writer.Write(" " + this.Operator + " ");
             WriteValue(writer, this.Value2);
         }
-        public override string ToString() => this.Value1 + " == " + this.Value2;
+        public override string ToString() => this.Value1 + " " + this.Operator + " " + this.Value2;
     }
 
-    public sealed class InequalityPredicate : Predicate
+    public sealed class EqualityPredicate : ComparisonPredicate
     {
-        public InequalityPredicate(string value1, string value2)
-        {
-            this.Value1 = value1 ?? string.Empty;
-            this.Value2 = value2 ?? string.Empty;
-        }
-        public string Value1 { get; }
-        public string Value2 { get; }
+        public EqualityPredicate(string value1, string value2) : base(value1, value2) { }
+        private protected override string Operator => "==";
         internal override ValueTask<bool> EvaluateAsync(ExecuterThread executer) => executer.EvaluateAsync(this);
-        internal override void Write(ScriptWriter writer)
-        {
-            WriteValue(writer, this.Value1);
-            writer.Write(" != ");
-            WriteValue(writer, this.Value2);
-        }
-        public override string ToString() => this.Value1 + " != " + this.Value2;
+    }
+
+    public sealed class InequalityPredicate : ComparisonPredicate
+    {
+        public InequalityPredicate(string value1, string value2) : base(value1, value2) { }
+        private protected override string Operator => "!=";
+        internal override ValueTask<bool> EvaluateAsync(ExecuterThread executer) => executer.EvaluateAsync(this);
     }
 
     public sealed class NotPredicate : Predicate
