@@ -107,6 +107,14 @@ Log-Warning done $g;
         }
 
         [Fact]
+        public void OutOfRangeListIndexIsReportedWithTheEngineMessage()
+        {
+            var host = Run("set @l = @(a, b, c);\nLog-Information $(@l[5]);", out var status);
+            Assert.Equal(ExecutionStatus.Fault, status);
+            Assert.Contains("Index 5 is outside the bounds of the list.", host.Logs.Single().Item2);
+        }
+
+        [Fact]
         public async Task TextTemplateAppendsEvaluatedText()
         {
             var environment = new TextTemplateEnvironment();

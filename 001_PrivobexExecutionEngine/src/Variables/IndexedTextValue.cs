@@ -86,7 +86,7 @@ namespace Privobex.ExecutionEngine.Variables
                 {
                     result = list[intIndex.Value];
                 }
-                catch (IndexOutOfRangeException)
+                catch (ArgumentOutOfRangeException)
                 {
                     throw new VariableEvaluationException($"Index {intIndex} is outside the bounds of the list.");
                 }
