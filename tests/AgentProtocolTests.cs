@@ -77,5 +77,62 @@ namespace Privobex.Tests
             Assert.False(connection.IsConnected);
             await dropping;
         }
+
+        [Fact]
+        public async Task RunningJobPostsDataTakesSubmittedDataAndIsCanceledOnTheAgent()
+        {
+            _ = new AgentStandIn.AgentStandIn(null, "/agent/temp").ListenAsync(this.listener, this.stop.Token);
+            var client = new PrivobexAgentClientBase(new AgentEndpoint("localhost", this.Port), AgentType.Otter);
+            using var connection = (ServerConnection)await new PushConnectionFactory().OpenConnectionAsync(client, false, null, null);
+
+            var job = new PostingJob();
+            var start = new JobStartCommand { Job = job };
+            using var cancel = new CancellationTokenSource();
+            var running = connection.ExecuteCommandAsync(start, AgentType.Otter, cancel.Token);
+            await job.Received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 0, 1, 2 }, job.Items);
+
+            await connection.SubmitJobDataAsync(start, AgentType.Otter, new byte[] { 42 });
+            Assert.Equal(new byte[] { 42 }, await PostingJob.Submitted.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+            cancel.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+            Assert.True(await PostingJob.CanceledOnAgent.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        public sealed class PostingJob : RemoteJob
+        {
+            public static readonly TaskCompletionSource<byte[]> Submitted = new();
+            public static readonly TaskCompletionSource<bool> CanceledOnAgent = new();
+            public System.Collections.Generic.List<int> Items { get; } = new();
+            public TaskCompletionSource Received { get; } = new();
+
+            public override async Task<object> ExecuteAsync(CancellationToken cancellationToken)
+            {
+                for (byte i = 0; i < 3; i++)
+                    this.PostData(new[] { i });
+                using (cancellationToken.Register(() => CanceledOnAgent.TrySetResult(true)))
+                    await Task.Delay(Timeout.Infinite, cancellationToken);
+                return null;
+            }
+            public override Task SubmitDataAsync(byte[] data)
+            {
+                Submitted.TrySetResult(data);
+                return Task.CompletedTask;
+            }
+            public override void NotifyDataReceived(Stream stream)
+            {
+                lock (this.Items)
+                {
+                    this.Items.Add(stream.ReadByte());
+                    if (this.Items.Count == 3)
+                        this.Received.TrySetResult();
+                }
+            }
+            public override void Serialize(Stream stream) { }
+            public override void Deserialize(Stream stream) { }
+            public override void SerializeResponse(Stream stream, object result) { }
+            public override object DeserializeResponse(Stream stream) => null;
+        }
     }
 }

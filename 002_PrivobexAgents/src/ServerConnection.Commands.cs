@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Privobex.Agents.Commands;
 using Privobex.Agents.Connections;
 
 namespace Privobex.Agents
@@ -29,7 +30,13 @@ namespace Privobex.Agents
                 data.Position = 0;
                 await this.SendMessageAsync(agentType, command.Code, data).ConfigureAwait(false);
 
-                using (cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken)))
+                // A running job is also canceled on the agent, by the id of its request.
+                using (cancellationToken.Register(() =>
+                {
+                    completion.TrySetCanceled(cancellationToken);
+                    if (command is JobStartCommand)
+                        _ = this.SendCommandAsync(new JobCancelCommand { JobId = id }, agentType);
+                }))
                     return await completion.Task.ConfigureAwait(false);
             }
             finally
@@ -39,6 +46,28 @@ namespace Privobex.Agents
         }
         public async Task<TResponse> ExecuteCommandAsync<TResponse>(AgentCommand<TResponse> command, AgentType agentType, CancellationToken cancellationToken = default)
             => (TResponse)await this.ExecuteCommandAsync((AgentCommand)command, agentType, cancellationToken).ConfigureAwait(false);
+
+        /// <summary>
+        /// Hands data to a job that this connection started and that is still running on the agent.
+        /// </summary>
+        public Task SubmitJobDataAsync(JobStartCommand command, AgentType agentType, byte[] data)
+        {
+            var id = this.pendingRequests.FirstOrDefault(r => r.Value.RequestCommand == command).Key;
+            if (id == Guid.Empty)
+                throw new InvalidOperationException("The job is not running on this connection.");
+            return this.SendCommandAsync(new JobSubmitDataCommand { JobId = id, Data = data }, agentType);
+        }
+        /// <summary>
+        /// Sends a send-only command (JobCancel, JobSubmitData): its body is only its own
+        /// serialization, and no response comes back.
+        /// </summary>
+        private Task SendCommandAsync(AgentCommand command, AgentType agentType)
+        {
+            var data = new MemoryStream();
+            command.WriteTo(data);
+            data.Position = 0;
+            return this.SendMessageAsync(agentType, command.Code, data);
+        }
 
         Task<AgentMessage> IMessageReceiver.ReceiveMessageAsync() => this.ReadMessageAsync();
 

@@ -42,7 +42,7 @@ namespace Privobex
         {
             using var zip = ZipFile.OpenRead(sourceFileName);
             DirectoryEx.Create(targetPath);
-            var root = Path.GetFullPath(targetPath);
+            var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(targetPath)) + Path.DirectorySeparatorChar;
             foreach (var entry in zip.Entries)
             {
                 if (mask != null && !mask.IsMatch(entry.FullName.TrimEnd('/')))

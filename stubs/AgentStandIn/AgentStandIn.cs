@@ -4,6 +4,8 @@
  * localhost:46336), answers the handshake that ServerConnection sends (Raw mode, or AES when
  * AGENT_KEY holds a base64 key; protocol 2000), and runs each command message through the
  * library's own command classes (AgentCommand.Create), answering in the same wire format.
+ * JobCancel and JobSubmitData, which are send-only, are read as they are written (the job id,
+ * then for JobSubmitData the length and the bytes) and handed to the running job of that id.
  * Its temp path comes from AGENT_TEMP (default: the system temp path).
  */
 using System.Net;
@@ -33,6 +35,7 @@ namespace Privobex.AgentStandIn
     {
         private static readonly Guid ProtocolGuid = new("6CEBD24E-4AF7-4A13-B9AF-81D3DFC644BE");
         private readonly byte[] key;
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, AgentCommand> runningCommands = new();
 
         public AgentStandIn(byte[] key, string tempPath)
         {
@@ -111,16 +114,32 @@ namespace Privobex.AgentStandIn
         /// Runs one command and sends its response: the request id, then 0 and the serialized
         /// result, or 1 and the error message. Progress goes out as message type 1.
         /// </summary>
-        private static async Task RunCommandAsync(AgentMessage message, Func<byte[], Task> sendAsync)
+        private async Task RunCommandAsync(AgentMessage message, Func<byte[], Task> sendAsync)
         {
             var id = new byte[16];
             message.MessageData.ReadExactly(id);
+            if (message.MessageTypeCode == (int)AgentCommandCode.JobCancel)
+            {
+                if (this.runningCommands.TryGetValue(new Guid(id), out var running))
+                    running.Cancel();
+                return;
+            }
+            if (message.MessageTypeCode == (int)AgentCommandCode.JobSubmitData)
+            {
+                var data = new byte[new BinaryReader(message.MessageData).Read7BitEncodedInt()];
+                message.MessageData.ReadExactly(data);
+                if (this.runningCommands.TryGetValue(new Guid(id), out var running))
+                    await running.SubmitDataAsync(data);
+                return;
+            }
+
             var response = new MemoryStream();
             response.WriteByte(0); // message type 0: response
             response.Write(id);
             try
             {
                 var command = AgentCommand.Create(message.MessageTypeCode, message.MessageData);
+                this.runningCommands[new Guid(id)] = command;
                 command.PostData = data => sendAsync(new byte[] { 0xff }.Concat(id).Concat(data).ToArray()).GetAwaiter().GetResult();
                 if (command is IAgentCommandWithResponse withResponse)
                 {
@@ -141,6 +160,10 @@ namespace Privobex.AgentStandIn
                 response.WriteByte(1);
                 using var writer = new BinaryWriter(response, PrivobexLib.UTF8Encoding, true);
                 writer.Write(ex.Message);
+            }
+            finally
+            {
+                this.runningCommands.TryRemove(new Guid(id), out _);
             }
 
             await sendAsync(response.ToArray());

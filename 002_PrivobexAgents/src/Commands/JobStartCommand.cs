@@ -25,6 +25,7 @@ namespace Privobex.Agents.Commands
         public override void Cancel() => this.tokenSource.Cancel();
 
         public override Task SubmitDataAsync(byte[] data) => this.Job.SubmitDataAsync(data);
+        public override void ProcessData(Stream stream) => this.Job.NotifyDataReceived(stream);
 
         protected override void Serialize(Stream stream)
         {
