@@ -167,6 +167,53 @@ namespace Privobex.Tests
             Assert.False(InstalledApps.Instance.AnyInstalled);
         }
 
+        [Fact]
+        public async Task UpgradeSavesTheEditedSharedConfigAndRepairKeepsTheVersion()
+        {
+            var feed = Path.Combine(Root, "upgrade-feed");
+            Directory.CreateDirectory(feed);
+            WritePackage(Path.Combine(feed, "BuildMaster-7.0.0.upack"), "Log-Information installed;");
+            WritePackage(Path.Combine(feed, "BuildMaster-7.0.1.upack"), "Log-Information upgraded;");
+            TordeLinConfig.Instance.PackageSource = feed;
+            var sharedConfig = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Privobex", "SharedConfig", "BuildMaster.config");
+            new Privobex.Configuration.PrivobexProductConfigurationFile { ConnectionString = "Data Source=localhost,1;Connect Timeout=1" }.Save(sharedConfig);
+            try
+            {
+                await InstalledApps.Instance.RefreshAsync(V("1.0.0"));
+                var available = Assert.Single(InstalledApps.Instance.Available);
+                available.VersionToInstall = V("7.0.0");
+                InstallSettings.Instance.TargetDirectory = Path.Combine(Root, "bm");
+                using (var installer = new ProductInstaller(available))
+                    Assert.True((await installer.InstallAsync()).Succeeded);
+
+                await InstalledApps.Instance.RefreshAsync(V("1.0.0"));
+                var installed = Assert.Single(InstalledApps.Instance.Installed);
+                installed.ConfigFile.ConnectionString = "Data Source=localhost,1;Initial Catalog=BuildMaster;Connect Timeout=1";
+                installed.ConfigFile.WebServerUrls = "http://*:8622/;http://*:8623/";
+                installed.VersionToInstall = V("7.0.1");
+                using (var installer = new ProductInstaller(installed))
+                    Assert.True((await installer.InstallAsync()).Succeeded);
+                var saved = Privobex.Configuration.PrivobexProductConfigurationFile.Load(sharedConfig);
+                Assert.Equal("Data Source=localhost,1;Initial Catalog=BuildMaster;Connect Timeout=1", saved.ConnectionString);
+                Assert.Equal(new[] { "http://*:8622/", "http://*:8623/" }, saved.WebServerUrls);
+
+                // a repair installs the installed version again
+                await InstalledApps.Instance.RefreshAsync(V("1.0.0"));
+                installed = Assert.Single(InstalledApps.Instance.Installed);
+                Assert.Equal("Data Source=localhost,1;Initial Catalog=BuildMaster;Connect Timeout=1", installed.ConfigFile.ConnectionString);
+                installed.VersionToInstall = installed.InstalledVersion;
+                using (var installer = new ProductInstaller(installed))
+                    Assert.True((await installer.InstallAsync()).Succeeded);
+                await InstalledApps.Instance.RefreshAsync(V("1.0.0"));
+                Assert.Equal(V("7.0.1"), Assert.Single(InstalledApps.Instance.Installed).InstalledVersion);
+                Assert.True((await new ProductUninstaller(installed).UninstallAsync()).Succeeded);
+            }
+            finally
+            {
+                File.Delete(sharedConfig);
+            }
+        }
+
         private static void WritePackage(string path, string script)
         {
             using var zip = ZipFile.Open(path, ZipArchiveMode.Create);

@@ -122,6 +122,9 @@ namespace TordeLin.Installer
                     ["CeipEnabled"] = settings.CeipEnabled.ToString().ToLowerInvariant()
                 };
 
+                // the shared configuration, as edited for the upgrade, is written before the script runs
+                installed?.ConfigFile?.ToConfigFile().Save(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Privobex", "SharedConfig", this.product.Name + ".config"));
+
                 this.StartFakeProgress(TimeSpan.FromMinutes(2));
                 var result = await RompDeploymentEngine.ExecuteAsync(this.product.Name, installed != null ? "Upgrade" : "Install", await File.ReadAllTextAsync(scriptPath).ConfigureAwait(false), variables).ConfigureAwait(false);
                 if (result.Succeeded)

@@ -38,5 +38,17 @@ namespace Privobex.Configuration
                 WebServerUrls = string.IsNullOrEmpty(urls) ? null : urls.Split(';')
             };
         }
+        /// <summary>
+        /// Writes the file in the form that Load reads.
+        /// </summary>
+        public void Save(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            new XElement("PrivobexProductConfiguration",
+                this.ConnectionString == null ? null : new XElement("ConnectionString", this.ConnectionString),
+                this.EncryptionKey == null ? null : new XElement("EncryptionKey", AH.Unprotect(this.EncryptionKey)),
+                new XElement("WebServer", new XAttribute("Enabled", this.WebServerEnabled), new XAttribute("Urls", string.Join(";", this.WebServerUrls ?? Array.Empty<string>()))))
+                .Save(path);
+        }
     }
 }

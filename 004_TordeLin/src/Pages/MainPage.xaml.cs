@@ -69,6 +69,13 @@ namespace TordeLin.Pages
 
         private void RepairProduct_Click(object sender, RoutedEventArgs e)
         {
+            var button = (FrameworkElement)e.Source;
+            var product = (InstalledProduct)button.DataContext;
+
+            // A repair installs the installed version again, the way an upgrade installs.
+            product.VersionToInstall = product.InstalledVersion;
+            InstallSettings.Instance.ProductToUpgrade = product;
+            MainWindow.SetPage(new UpgradingPage());
         }
 
         private void UninstallProduct_Click(object sender, RoutedEventArgs e)
