@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -53,6 +55,18 @@ namespace Privobex.Tests
             Assert.Equal(first, second);
             Assert.Contains("template T<$a, $b = \"x, y\", out $c>", first);
             Assert.Contains("Deploy \"a;b\" (To: $i);", first);
+
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                var directive = new ExecutionDirectiveStatement(new ScopedStatementBlock(), new ExecutionDirective { Timeout = TimeSpan.FromSeconds(1.5) });
+                Assert.Contains("timeout = 1.5", Write(new ScopedStatementBlock(directive)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -100,10 +114,35 @@ Log-Warning done $g;
             Run("with async { fail; }\nawait;\nLog-Information unreachable;", out status);
             Assert.Equal(ExecutionStatus.Fault, status);
 
+            // a child that nobody awaited fails: the run ends as Fault instead of throwing
+            Run("with async { throw oops; }\nLog-Information after;", out status);
+            Assert.Equal(ExecutionStatus.Fault, status);
+
             var thread = new ExecuterThread(new AnonymousBlockStatement(Compiler.CompileText("Log-Information x;").Script), host = new TestHost());
             thread.Cancel();
             Assert.Equal(ExecutionStatus.Fault, thread.Execute());
             Assert.Equal("Execution was canceled.", host.Logs.Single().Item2);
+        }
+
+        [Fact]
+        public void LocksAreReleasedOnlyByTheirHolderAndRetriesTakeThemAgain()
+        {
+            // the first wait times out; popping its frame must not free the lock the child holds
+            var host = Run(@"
+with async = a, lock = L { Hold; }
+Held;
+try { with lock = L, timeout = 1 { Log-Information first; } } catch { Log-Information first timed out; }
+try { with lock = L, timeout = 1 { Log-Information second; } } catch { Log-Information second timed out; }
+Release;
+await a;", out var status);
+            Assert.Equal(new[] { "first timed out", "second timed out" }, host.Logs.Select(l => l.Item2).Where(l => !l.StartsWith("Operation")));
+
+            // a faulted lock fails every attempt, so a retry does not run the body without it
+            host = Run(@"
+try { with async = a, lock = L { throw oops; } await a; } catch { }
+try { with lock = L, retry = 1 { Log-Information ran; } } catch { Log-Information not taken; }", out status);
+            Assert.DoesNotContain("ran", host.Logs.Select(l => l.Item2));
+            Assert.Contains("not taken", host.Logs.Select(l => l.Item2));
         }
 
         [Fact]
@@ -146,6 +185,19 @@ Log-Warning done $g;
             Assert.Equal("first", custom.DefaultArgument?.AsString());
             Assert.Equal("80", custom.NamedArguments["port"].AsString());
             Assert.True(custom.OutArguments.ContainsKey("result"));
+
+            // an enumerable output read into a scalar variable gives its first element
+            var outputs = new SnapshotContext(null);
+            new Mapper().ReadOutputs(new DeployTarget { Names = new[] { "a", "b" } }, new Dictionary<string, RuntimeVariableName> { ["Names"] = RuntimeVariableName.Parse("$n") }, outputs);
+            Assert.Equal("a", outputs.GetVariableValue(RuntimeVariableName.Parse("$n"))?.AsString());
+
+            // @(a, b) differs from @(a) followed by b
+            var one = new OperationInputState();
+            one.AddPositional(new RuntimeValue(new RuntimeValue[] { "a", "b" }));
+            var two = new OperationInputState();
+            two.AddPositional(new RuntimeValue(new RuntimeValue[] { "a" }));
+            two.AddPositional("b");
+            Assert.NotEqual(one.ComputeHash(), two.ComputeHash());
         }
 
         private static string Write(ScopedStatementBlock script)
@@ -171,6 +223,7 @@ Log-Warning done $g;
             [Category("Port")] public int Port { get; set; }
             [Category("Tags")] public IEnumerable<string> Tags { get; set; }
             [Category("Flag")] public bool Flag { get; set; }
+            [Category("Names")] public IEnumerable<string> Names { get; set; }
         }
         private sealed class CustomTarget : ICustomArgumentMapper
         {
@@ -184,7 +237,7 @@ Log-Warning done $g;
             protected override System.Type TemplateContainerType => typeof(IContainer<>);
             protected override PropertyInfo GetTemplateContainerTemplateProperty(System.Type templateType) => null;
             protected override IEnumerable<string> GetScriptAliases(PropertyInfo property) => property.GetCustomAttributes<CategoryAttribute>().Select(a => a.Category);
-            protected override bool IsOutputProperty(PropertyInfo property) => false;
+            protected override bool IsOutputProperty(PropertyInfo property) => property.Name == nameof(DeployTarget.Names);
             protected override bool ShouldExpandVariables(PropertyInfo property) => true;
         }
         private sealed class Context : IVariableEvaluationContext
@@ -202,11 +255,16 @@ Log-Warning done $g;
             public IVariableEvaluationContext LastContext { get; private set; }
             public object DefaultExternalContext => null;
             public ActiveNamedScope CreateLogScope(ScopeIdentifier current, ActiveNamedScope parent) => new Scope(current, parent, this);
-            public Task<ActionExecutionResult> ExecuteActionAsync(ActionStatement actionStatement, IExecuterContext context)
+            private readonly System.Threading.SemaphoreSlim held = new System.Threading.SemaphoreSlim(0), release = new System.Threading.SemaphoreSlim(0);
+            public async Task<ActionExecutionResult> ExecuteActionAsync(ActionStatement actionStatement, IExecuterContext context)
             {
                 this.Actions.Add(actionStatement);
                 this.LastContext = new Context(new SnapshotContext(context));
-                return Task.FromResult<ActionExecutionResult>(ExecutionStatus.Normal);
+                // Hold keeps its thread in the action until Release; Held waits until a Hold has begun
+                if (actionStatement.ActionName.FullName == "Hold") { this.held.Release(); await this.release.WaitAsync(); }
+                else if (actionStatement.ActionName.FullName == "Held") await this.held.WaitAsync();
+                else if (actionStatement.ActionName.FullName == "Release") this.release.Release();
+                return ExecutionStatus.Normal;
             }
             public Task<object> GetExternalContextAsync(string contextType, string contextValue, IExecuterContext currentContext) => Task.FromResult<object>(contextValue);
             public IVariableEvaluationContext GetVariableEvaluationContext(IExecuterContext context) => new Context(context);
@@ -230,7 +288,7 @@ Log-Warning done $g;
         private sealed class SnapshotContext : IExecuterContext
         {
             private readonly Dictionary<RuntimeVariableName, RuntimeValue> values;
-            public SnapshotContext(IExecuterContext context) => this.values = context.GetExecutionVariables().ToDictionary(v => v.Name, v => v.GetValue());
+            public SnapshotContext(IExecuterContext context) => this.values = context?.GetExecutionVariables().ToDictionary(v => v.Name, v => v.GetValue()) ?? new Dictionary<RuntimeVariableName, RuntimeValue>();
             public RuntimeValue? GetVariableValue(RuntimeVariableName variableName) => this.values.TryGetValue(variableName, out var v) ? v : null;
             public object ExternalContext => null;
             public System.Threading.CancellationToken CancellationToken => default;

@@ -269,8 +269,8 @@ namespace Privobex.ExecutionEngine
                     writer.Write(", ");
 
                 // The timeout is written in seconds from TotalSeconds, so a TimeSpan of 90 seconds
-                // writes timeout = 90.
-                writer.Write("timeout = " + this.Timeout.Value.TotalSeconds.ToString());
+                // writes timeout = 90; a fraction always takes a dot, whatever the culture.
+                writer.Write("timeout = " + this.Timeout.Value.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 isFirst = true;
             }
             if (this.Flags.Count > 0)

@@ -77,10 +77,10 @@ namespace Privobex.ExecutionEngine.Executer
 
             // Only the first line of the trimmed description is used, with dots changed to
             // underscores: "Deploy app.v2\nsteps" gives "Deploy app_v2". With no newline, the
-            // trimmed text is returned unchanged.
+            // trimmed text is used, its dots changed the same way.
             int firstNewline = s.IndexOf('\n');
             if (firstNewline <= 0)
-                return s;
+                return s.Replace('.', '_');
 
             var line = s[..firstNewline].Trim();
             if (string.IsNullOrEmpty(line))

@@ -105,17 +105,24 @@ namespace Privobex.ExecutionEngine.Executer
         {
             // The scope is created through the root executer's host environment the first time its
             // identifier is seen. Every call, whether the scope is new or existing, adds one
-            // reference that ReleaseActiveLogScope must balance.
-            var result = this.activeScopes.GetOrAdd(scope, s => this.rootExecuter.HostEnvironment.CreateLogScope(s, parent));
-            result.AddReference();
-            return result;
+            // reference that ReleaseActiveLogScope must balance. Both run under a lock on the
+            // table, so a scope that a release has just ended is never handed out.
+            lock (this.activeScopes)
+            {
+                var result = this.activeScopes.GetOrAdd(scope, s => this.rootExecuter.HostEnvironment.CreateLogScope(s, parent));
+                result.AddReference();
+                return result;
+            }
         }
         public void ReleaseActiveLogScope(ActiveNamedScope scope)
         {
             // The entry is removed only when this release ended the scope, so a later request for
             // the same identifier creates a fresh scope.
-            if (scope.Release())
-                this.activeScopes.TryRemove(scope.Current, out _);
+            lock (this.activeScopes)
+            {
+                if (scope.Release())
+                    this.activeScopes.TryRemove(scope.Current, out _);
+            }
         }
 
         public Task AcquireLockAsync(string lockName, CancellationToken cancellationToken)

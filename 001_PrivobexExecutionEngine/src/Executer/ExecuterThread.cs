@@ -215,6 +215,12 @@ namespace Privobex.ExecutionEngine.Executer
                 this.LogError("Execution was canceled.");
                 this.CurrentStatus = ExecutionStatus.Fault;
             }
+            catch (ExecutionFailureException ex)
+            {
+                // A child that nobody awaited failed in the wait at the end; with no handler left,
+                // this ends as HandleErrorAsync ends an unhandled failure.
+                this.CurrentStatus = ex.FailFast || this.Supervisor.IsRootExecuter(this) ? ExecutionStatus.Fault : ExecutionStatus.Error;
+            }
             finally
             {
                 // Tokens still listed belong to frames that never went through PopAsync, as after
@@ -1240,6 +1246,9 @@ namespace Privobex.ExecutionEngine.Executer
             {
                 targetFrame.RetryAttempt++;
                 targetFrame.Reset();
+                // A retry whose lock was not taken waits for it again before the body runs.
+                if (targetFrame.ExclusiveToken != null && !this.acquiredLockTokens.Contains(targetFrame.ExclusiveToken))
+                    this.enterLockToken = targetFrame.ExclusiveToken;
             }
             else
             {
@@ -1358,11 +1367,9 @@ namespace Privobex.ExecutionEngine.Executer
             var frame = this.callStack.Pop();
             (this.HostEnvironment as IEnterExitBlockNotify)?.ExitBlock(frame.Block);
 
-            if (frame.ExclusiveToken != null)
-            {
-                this.acquiredLockTokens.Remove(frame.ExclusiveToken);
+            // Only a lock this thread took is released; a wait that failed took nothing.
+            if (frame.ExclusiveToken != null && this.acquiredLockTokens.Remove(frame.ExclusiveToken))
                 this.Supervisor.ReleaseLock(frame.ExclusiveToken);
-            }
 
             if (this.callStack.Count > 0)
             {

@@ -469,7 +469,7 @@ namespace Privobex.ExecutionEngine.Mapping
                 case RuntimeValueType.Scalar:
                     if (enumerableType != null)
                     {
-                        return (RuntimeValue)((data as IEnumerable).Cast<object>().DefaultIfEmpty(string.Empty)?.ToString() ?? string.Empty);
+                        return (RuntimeValue)((data as IEnumerable).Cast<object>().DefaultIfEmpty(string.Empty).First()?.ToString() ?? string.Empty);
                     }
 
                     // A null property value becomes an empty string.

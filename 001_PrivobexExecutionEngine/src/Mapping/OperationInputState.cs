@@ -2,7 +2,7 @@
  * Collects a operation's evaluated inputs and reduces them to a SHA-1 digest for change detection.
  * Positional values keep the order they were added, while named properties are kept sorted by
  * name, so the same named arguments hash the same in any order. ComputeHash writes every value as
- * a type byte followed by its content, recursing into vectors and maps. Clear empties both
+ * a type byte followed by its content, recursing into vectors and maps after their count. Clear empties both
  * collections so the instance can be reused.
  */
 using System;
@@ -83,6 +83,9 @@ namespace Privobex.ExecutionEngine.Mapping
             }
             else if (value.ValueType == RuntimeValueType.Vector)
             {
+                // Vectors and maps are prefixed with their count, so @(a, b) differs from @(a)
+                // followed by b.
+                writer.Write(value.AsList().Count);
                 foreach (var arg in value.AsEnumerable())
                 {
                     WriteValue(writer, arg);
@@ -97,6 +100,7 @@ namespace Privobex.ExecutionEngine.Mapping
         }
         private static void WriteDictionary(BinaryWriter writer, SortedDictionary<string, RuntimeValue> dictionary)
         {
+            writer.Write(dictionary.Count);
             foreach (var arg in dictionary)
             {
                 writer.Write(arg.Key);

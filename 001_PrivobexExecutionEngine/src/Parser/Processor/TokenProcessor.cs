@@ -344,7 +344,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             if (token.Type == TokenType.BeginTemplateArgumentList)
             {
                 var templateArgName = this.reader.Read();
-                while (templateArgName.Type != TokenType.EndTemplateArgumentList)
+                while (templateArgName?.Type != TokenType.EndTemplateArgumentList)
                 {
                     // Each argument is a variable name, or the keyword out followed by one; any
                     // keyword other than out is rejected.
@@ -406,7 +406,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
 
             // The parsed body keeps its own statements and nested templates in one
             // ScopedStatementBlock.
-            if (token.Type != TokenType.BeginBlock)
+            if (token?.Type != TokenType.BeginBlock)
                 throw new ScriptProcessorException("Expected {", token);
 
             var block = this.ProcessBlock();
@@ -454,8 +454,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
                 return new ActionStatement(qName, null, new[] { source });
             }
 
-            // Both maps compare names ignoring case, so a name repeated in any case makes Add
-            // throw ArgumentException.
+            // Both maps compare names ignoring case, so a name repeated in any case is an error.
             var args = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var bindingArgs = new Dictionary<string, RuntimeVariableName>(StringComparer.OrdinalIgnoreCase);
 
@@ -477,6 +476,8 @@ namespace Privobex.ExecutionEngine.Parser.Processor
 
                 // A : separator gives a literal value; the other separator, =>, binds the argument
                 // to a runtime variable parsed from the value text.
+                if (sep.Text == ":" ? args.ContainsKey(name.Text) : bindingArgs.ContainsKey(name.Text))
+                    throw new ScriptProcessorException("Argument " + name.Text + " is given more than once.", name);
                 if (sep.Text == ":")
                     args.Add(GetStringReference(name.Text), value.Text);
                 else
@@ -506,7 +507,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
         {
             QualifiedName qName;
             var templateOrNamespace = this.reader.Read();
-            if (templateOrNamespace.Type == TokenType.Namespace)
+            if (templateOrNamespace?.Type == TokenType.Namespace)
             {
                 Ensure(reader.Read(), "Expected ::", TokenType.ScopeResolutionOperator);
                 var templateName = this.reader.Read();
@@ -547,6 +548,8 @@ namespace Privobex.ExecutionEngine.Parser.Processor
                 var value = this.reader.Read();
                 Ensure(value, "Expected argument value.", TokenType.String);
 
+                if (sep.Text == ":" ? args.ContainsKey(templateArgName.Text) : bindingArgs.ContainsKey(templateArgName.Text))
+                    throw new ScriptProcessorException("Argument " + templateArgName.Text + " is given more than once.", templateArgName);
                 if (sep.Text == ":")
                     args.Add(templateArgName.Text, value.Text);
                 else
@@ -644,8 +647,8 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             Ensure(varOrContext, "Expected variable name or context type.", TokenType.VariableName, TokenType.String);
 
             var inWord = this.reader.Read();
-            if (inWord == null || ((inWord.Type != TokenType.Keyword) && (inWord.Text != "in")))
-                throw new InvalidOperationException("Expected \"in\".");
+            if (inWord == null || inWord.Type != TokenType.Keyword || inWord.Text != "in")
+                throw new ScriptProcessorException("Expected \"in\".", inWord);
 
             var expression = this.reader.Read();
             Ensure(expression, "Expected iteration expression.", TokenType.String, TokenType.VariableName);
@@ -832,7 +835,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             {
                 if (kvp.Value?.Text.IndexOfAny(new[] { '$', '@', '%' }) >= 0)
                 {
-                    this.LogError(kvp.Key + " does not support variable expansion. Variables are only supported for the \"async\" and \"lock\" values.", token);
+                    this.LogError(kvp.Key + " does not support variable expansion. Variables are only supported for the \"async\" and \"lock\" values.", kvp.Value);
                 }
             }
             // Flag names keep the case-insensitive lookup and use interned instances where

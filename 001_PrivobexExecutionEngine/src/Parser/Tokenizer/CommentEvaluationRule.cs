@@ -96,8 +96,9 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
                 else
                 {
                     // Both characters go back, the later one first, so the stream reads the '/'
-                    // and then the other character again.
-                    reader.Unread((char)ch);
+                    // and then the other character again; the end of input is not a character.
+                    if (ch >= 0)
+                        reader.Unread((char)ch);
                     reader.Unread('/');
                     return null;
                 }

@@ -37,7 +37,7 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
             ch = reader.Read();
             // The closing quote, or a newline that ends the value early, is consumed and not
             // pushed back.
-            while (ch > 0 && ch != this.Quote && ch != '\n')
+            while (ch >= 0 && ch != this.Quote && ch != '\n')
             {
                 buffer.Append((char)ch);
                 ch = reader.Read();

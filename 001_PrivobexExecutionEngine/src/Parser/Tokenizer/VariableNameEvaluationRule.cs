@@ -44,7 +44,8 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
                 while (true)
                 {
                     c = reader.Read();
-                    text.Append((char)c);
+                    if (c >= 0)
+                        text.Append((char)c);
 
                     if (c == '}' || c < 0)
                         break;
