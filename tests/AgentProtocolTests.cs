@@ -98,6 +98,18 @@ namespace Privobex.Tests
             cancel.Cancel();
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
             Assert.True(await PostingJob.CanceledOnAgent.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+            // a job canceled on the agent itself cancels the request instead of faulting it
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => connection.ExecuteCommandAsync(new JobStartCommand { Job = new CancelingJob() }, AgentType.Otter, default));
+        }
+
+        public sealed class CancelingJob : RemoteJob
+        {
+            public override Task<object> ExecuteAsync(CancellationToken cancellationToken) => throw new OperationCanceledException();
+            public override void Serialize(Stream stream) { }
+            public override void Deserialize(Stream stream) { }
+            public override void SerializeResponse(Stream stream, object result) { }
+            public override object DeserializeResponse(Stream stream) => null;
         }
 
         public sealed class PostingJob : RemoteJob

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Agents;
 using Privobex.Agents.PowerShell;
+using Privobex.Agents.PowerShell.Hosting;
 using Privobex.IO;
 using Xunit;
 
@@ -49,6 +50,17 @@ namespace Privobex.Tests
             await process.WaitAsync(CancellationToken.None);
             Assert.Equal(3, process.ExitCode);
             Assert.Equal(new[] { "hello" }, lines);
+        }
+
+        [Fact]
+        public void HostedJobDataIsBase64()
+        {
+            var data = new List<byte[]>();
+            using var wrapper = new PowerShellJobWrapper(new AgentProtocolTests.PostingJob());
+            wrapper.DataAvailable += (s, e) => { lock (data) data.Add(Convert.FromBase64String(e.Data)); };
+            wrapper.Start();
+            SpinWait.SpinUntil(() => { lock (data) return data.Count == 3; }, TimeSpan.FromSeconds(10));
+            Assert.Equal(new byte[] { 0, 1, 2 }, data.Select(d => Assert.Single(d)));
         }
     }
 }

@@ -74,9 +74,15 @@ namespace Privobex.Agents
             finally
             {
                 // Released before the payload is disposed so the next sender is not held up by
-                // cleanup.
-                this.sendLock.Release();
-                message.MessageData?.Dispose();
+                // cleanup; the payload is disposed even if the queue was disposed during the send.
+                try
+                {
+                    this.sendLock.Release();
+                }
+                finally
+                {
+                    message.MessageData?.Dispose();
+                }
             }
         }
     }

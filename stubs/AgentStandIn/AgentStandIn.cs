@@ -112,7 +112,7 @@ namespace Privobex.AgentStandIn
 
         /// <summary>
         /// Runs one command and sends its response: the request id, then 0 and the serialized
-        /// result, or 1 and the error message. Progress goes out as message type 1.
+        /// result, or 1 (2 for a cancellation) and the error message. Progress goes out as message type 1.
         /// </summary>
         private async Task RunCommandAsync(AgentMessage message, Func<byte[], Task> sendAsync)
         {
@@ -157,7 +157,7 @@ namespace Privobex.AgentStandIn
             {
                 response.SetLength(17);
                 response.Position = 17;
-                response.WriteByte(1);
+                response.WriteByte(ex is OperationCanceledException ? (byte)2 : (byte)1);
                 using var writer = new BinaryWriter(response, PrivobexLib.UTF8Encoding, true);
                 writer.Write(ex.Message);
             }

@@ -78,8 +78,9 @@ internal static class CommandResponseProcessor
                 try
                 {
                     // A zero status byte means success, and the response body follows; any other
-                    // value means serialized error text follows.
-                    if (messageData.ReadByte() == 0)
+                    // value means serialized error text follows, and 2 marks a canceled request.
+                    var status = messageData.ReadByte();
+                    if (status == 0)
                     {
                         object? response;
                         if (request.RequestCommand is IAgentCommandWithResponse cmdResponse)
@@ -101,7 +102,7 @@ internal static class CommandResponseProcessor
                     }
                     else
                     {
-                        var remoteException = DeserializeException(messageData);
+                        var remoteException = DeserializeException(messageData, status == 2);
                         // A remote cancellation cancels the local task instead of faulting it.
                         if (remoteException is OperationCanceledException)
                         {
@@ -147,13 +148,14 @@ internal static class CommandResponseProcessor
     }
 
     /// <summary>
-    /// Rebuilds the remote error as an InvalidOperationException; optional details after the
-    /// message are stored under RemoteMessage.
+    /// Rebuilds the remote error as an InvalidOperationException, or an OperationCanceledException
+    /// for a canceled request; optional details after the message are stored under RemoteMessage.
     /// </summary>
-    private static Exception DeserializeException(Stream stream)
+    private static Exception DeserializeException(Stream stream, bool canceled)
     {
         using var r = new BinaryReader(stream, Encoding.UTF8, true);
-        var ex = new InvalidOperationException(r.ReadString());
+        var message = r.ReadString();
+        var ex = canceled ? new OperationCanceledException(message) : (Exception)new InvalidOperationException(message);
         if (stream.Position < stream.Length)
         {
             var details = r.ReadString();

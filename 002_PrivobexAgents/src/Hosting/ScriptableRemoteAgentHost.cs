@@ -49,6 +49,7 @@ public sealed class ScriptableRemoteAgentHost : IDisposable
         // has exited triggers a fresh connect.
         if (this.hostProcess?.Process?.ExitCode.HasValue ?? true)
         {
+            this.hostProcess?.Dispose();
             this.hostProcess = await this.ConnectAsync().ConfigureAwait(false);
         }
 

@@ -35,6 +35,8 @@ namespace Privobex.Agents.PowerShell
                 else
                     this.pool.ReleaseBasicRunspace(this.powerShell.Runspace);
 
+                // The runspace was handed to this instance, so disposing it leaves the runspace open.
+                this.powerShell.Dispose();
                 this.disposed = true;
             }
         }

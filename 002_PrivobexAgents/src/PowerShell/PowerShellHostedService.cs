@@ -99,7 +99,10 @@ namespace Privobex.Agents.PowerShell
 
                 try
                 {
-                    var results = await Task.Factory.FromAsync(ps.BeginInvoke(), ps.EndInvoke).ConfigureAwait(false);
+                    PSDataCollection<PSObject> results;
+                    // Canceling the token stops the job's pipeline.
+                    using (cancellationToken.Register(() => ps.BeginStop(null, null)))
+                        results = await Task.Factory.FromAsync(ps.BeginInvoke(), ps.EndInvoke).ConfigureAwait(false);
 
                     session.IsHosted = true;
 

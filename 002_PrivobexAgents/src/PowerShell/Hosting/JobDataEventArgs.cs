@@ -18,6 +18,6 @@ namespace Privobex.Agents.PowerShell.Hosting
         /// <summary>
         /// Gets the data as a base-64 encoded string.
         /// </summary>
-        public string Data => "J:" + Convert.ToBase64String(this.data);
+        public string Data => Convert.ToBase64String(this.data);
     }
 }

@@ -115,13 +115,13 @@ namespace Privobex.Agents.PowerShell.Hosting
             TimeSpan timeoutPeriod;
             do
             {
+                await Task.Delay(timeout).ConfigureAwait(false);
+
                 lock (syncLock)
                 {
                     time = lastUsed;
                     timeoutPeriod = timeout;
                 }
-
-                await Task.Delay(timeoutPeriod).ConfigureAwait(false);
             } while (DateTimeOffset.Now - time <= timeoutPeriod);
 
             // FailFast ends the process without running finally blocks or finalizers.

@@ -1,5 +1,5 @@
 # Runs a serialized remote job in the hosted agent environment loaded from rootPath\Agent\bin,
-# reports the data it posts as warnings (already prefixed J:), and outputs its base64 result.
+# reports the data it posts as warnings prefixed J:, and outputs its base64 result.
 param([string]$rootPath, [string]$jobType, [byte[]]$serializedJob, [string]$timeoutTimeSpan)
 Add-Type -LiteralPath ([System.IO.Path]::Combine($rootPath, 'Agent', 'bin', 'Privobex.Agents.dll'))
 [Privobex.Agents.PowerShell.Hosting.PowerShellAgentEnvironment]::Initialize($rootPath, $timeoutTimeSpan)
@@ -9,7 +9,7 @@ try {
     $job.Start()
     while (-not $job.HasCompleted) {
         foreach ($e in @(Get-Event -SourceIdentifier JobData -ErrorAction SilentlyContinue)) {
-            Write-Warning $e.SourceEventArgs.Data
+            Write-Warning ('J:' + $e.SourceEventArgs.Data)
             Remove-Event -EventIdentifier $e.EventIdentifier
         }
         Start-Sleep -Milliseconds 20
