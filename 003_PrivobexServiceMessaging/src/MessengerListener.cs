@@ -87,6 +87,16 @@ namespace Privobex.ServiceMessaging
 
         protected virtual void Dispose(bool disposing)
         {
+            // Connected clients and their channels are released with the listener.
+            if (disposing)
+            {
+                lock (this.clients)
+                {
+                    foreach (var client in this.clients)
+                        client.Dispose();
+                    this.clients.Clear();
+                }
+            }
         }
     }
 }
