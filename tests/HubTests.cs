@@ -94,6 +94,7 @@ namespace Privobex.Tests
             Assert.Equal("Downgrade", newer.UpgradeButtonText);
             Assert.False(newer.ProGetBlockedDueToLegacyFeatures);
             Assert.Empty(newer.InstallableVersions);
+            Assert.True(new InstalledProduct(pg, V("5.2.0"), new[] { V("6.0.0") }, null) { HasLegacyFeatures = true }.ProGetBlockedDueToLegacyFeatures);
 
             var none = new InstalledProduct(pg, V("5.2.0"), new[] { V("5.3.0-rc") }, null);
             Assert.Null(none.VersionToInstall);

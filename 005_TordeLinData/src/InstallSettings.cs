@@ -191,6 +191,8 @@ namespace TordeLin.Data
                 }
                 else
                 {
+                    // Ownership is checked in the target database, not the connection's default one.
+                    await conn.ChangeDatabaseAsync(this.DatabaseName);
                     if (await fo("SELECT CAST(IS_MEMBER('db_owner') AS BIT)") as bool? != true)
                         return "Installation requires dbo privileges.";
                 }

@@ -229,8 +229,7 @@ SELECT CASE WHEN EXISTS(SELECT * FROM [NuGetPackages]) THEN ''True'' ELSE ''Fals
                     else
                         dbConnectionString = string.Empty;
                     this.ConfigFile = new SharedConfigFileViewModel(this, file);
-                    // file is dereferenced here even when Load returned null above.
-                    this.UseIntegratedWebServer = file.WebServerEnabled;
+                    this.UseIntegratedWebServer = file?.WebServerEnabled ?? false;
                 }
                 else
                 {

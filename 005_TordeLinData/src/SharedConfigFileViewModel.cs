@@ -94,7 +94,7 @@ namespace TordeLin.Data
             value.ConnectionString = this.ConnectionString;
             value.EncryptionKey = AH.CreateSecureString(this.EncryptionKey);
             value.WebServerEnabled = this.WebServerEnabled;
-            value.WebServerUrls = this.WebServerUrls?.Split(';');
+            value.WebServerUrls = this.WebServerUrls?.Split(';', StringSplitOptions.RemoveEmptyEntries);
             return value;
         }
 
