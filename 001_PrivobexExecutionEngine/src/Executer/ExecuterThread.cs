@@ -424,7 +424,7 @@ namespace Privobex.ExecutionEngine.Executer
 
             int? percentComplete = null;
             if (progressPercentage >= 0 && currentStatementIndex > 0)
-                percentComplete = (int)((((double)progressPercentage) / ((double)currentStatementIndex))*100);
+                percentComplete = (int)((double)progressPercentage / currentStatementIndex * 100);
 
             // Recurses into child threads, each producing its own tree.
             var childExecuters = this.Supervisor.GetChildThreads(this).Select(t => t.Executer.GetDetailedStatus());
@@ -599,11 +599,11 @@ namespace Privobex.ExecutionEngine.Executer
                 {
                     if (!string.IsNullOrWhiteSpace(value))
                     {
-                        var temp = await this.EvaluateExpressionAsync(value, context).ConfigureAwait(false);
-                        if (temp.ValueType != RuntimeValueType.Scalar)
-                            throw new ExecutionFailureException($"Invalid value for \"{key}\" in execution directive statement; expected a text value but received \"{temp}\".");
+                        var evaluated = await this.EvaluateExpressionAsync(value, context).ConfigureAwait(false);
+                        if (evaluated.ValueType != RuntimeValueType.Scalar)
+                            throw new ExecutionFailureException($"Invalid value for \"{key}\" in execution directive statement; expected a text value but received \"{evaluated}\".");
 
-                        return temp.AsString();
+                        return evaluated.AsString();
                     }
 
                     return null;
@@ -1213,7 +1213,7 @@ namespace Privobex.ExecutionEngine.Executer
                         continue;
                     }
                 }
-                else if (frame.Block.Parent is TryStatement trystmt && trystmt.Body == frame.Block)
+                else if (frame.Block.Parent is TryStatement tryStatement && tryStatement.Body == frame.Block)
                 {
                     // Comparing with Body means a frame running any other block of the try
                     // statement, such as its handler, does not catch again, and the search moves
@@ -1242,7 +1242,7 @@ namespace Privobex.ExecutionEngine.Executer
 
             // RetryCount 2 allows two retries: the attempt count goes from 0 to 1, then from 1 to
             // 2, and a third failure finds 2 not below 2 and looks further out.
-            if (targetFrame.Block.Parent is ExecutionDirectiveStatement edstmt && targetFrame.RetryAttempt < edstmt.RetryCount)
+            if (targetFrame.Block.Parent is ExecutionDirectiveStatement directiveStatement && targetFrame.RetryAttempt < directiveStatement.RetryCount)
             {
                 targetFrame.RetryAttempt++;
                 targetFrame.Reset();
@@ -1328,12 +1328,12 @@ namespace Privobex.ExecutionEngine.Executer
             if (alwaysEvaluate || this.callStack.Count > 1)
             {
                 (this.HostEnvironment as IEnterExitBlockNotify)?.EnterBlock(frame.Block);
-                if (this.HostEnvironment is IExtendedContextSetter ecs)
+                if (this.HostEnvironment is IExtendedContextSetter contextSetter)
                 {
                     using (var context = new ExecuterContext(this))
                     {
                         // A null answer keeps whatever context the frame was built with.
-                        var externalContext = await ecs.GetExternalContextAsync(frame.Block, context).ConfigureAwait(false);
+                        var externalContext = await contextSetter.GetExternalContextAsync(frame.Block, context).ConfigureAwait(false);
                         if (externalContext != null)
                             frame.ExternalContext = externalContext;
                         if (externalContext is IDisposableContext)

@@ -188,8 +188,8 @@ namespace Privobex.ExecutionEngine.Mapping
                 // each alias of an output property maps to the first property found, so the most
                 // derived type wins on an alias clash.
                 var outputProperties = GetBaseTypes(target.GetType()).SelectMany(t => t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty), (t, p) => new { t, p })
-                .SelectMany(a => this.GetScriptAliases(a.p), (b, a) => new { ptr = b, alias = a }).Where(a => this.IsOutputProperty(a.ptr.p))
-                .Select(a => new { alias = a.alias, p = a.ptr.p }).GroupBy(a => a.alias, a => a.p, OtterScriptSymbolComparer.Instance)
+                .SelectMany(a => this.GetScriptAliases(a.p), (b, a) => new { typeAndProperty = b, alias = a }).Where(a => this.IsOutputProperty(a.typeAndProperty.p))
+                .Select(a => new { alias = a.alias, p = a.typeAndProperty.p }).GroupBy(a => a.alias, a => a.p, OtterScriptSymbolComparer.Instance)
                 .ToDictionary(g => g.Key, g => g.First(), OtterScriptSymbolComparer.Instance);
 
                 foreach (var output in variables)
@@ -290,14 +290,14 @@ namespace Privobex.ExecutionEngine.Mapping
                 {
                     // Each element is coerced recursively to the element type, and the resulting
                     // List<T> can be assigned to the IEnumerable<T> property.
-                    var diaList = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(enumerableType));
+                    var items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(enumerableType));
                     foreach (var item in list)
                     {
                         var result = this.CoerceValue(item, property, enumerableType);
-                        diaList.Add(result);
+                        items.Add(result);
                     }
 
-                    return diaList;
+                    return items;
                 }
             }
 
@@ -541,8 +541,8 @@ namespace Privobex.ExecutionEngine.Mapping
             // Same alias walk as ReadOutputs but keeps only non-output properties; on an alias
             // clash the property from the most derived type wins.
             return GetBaseTypes(targetType).SelectMany(t => t.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty), (t, p) => new { t, p })
-                .SelectMany(a => this.GetScriptAliases(a.p), (b, a) => new { ptr = b, alias = a }).Where(a => !this.IsOutputProperty(a.ptr.p))
-                .Select(a => new { alias = a.alias, p = a.ptr.p }).GroupBy(a => a.alias, a => a.p, OtterScriptSymbolComparer.Instance)
+                .SelectMany(a => this.GetScriptAliases(a.p), (b, a) => new { typeAndProperty = b, alias = a }).Where(a => !this.IsOutputProperty(a.typeAndProperty.p))
+                .Select(a => new { alias = a.alias, p = a.typeAndProperty.p }).GroupBy(a => a.alias, a => a.p, OtterScriptSymbolComparer.Instance)
                 .ToDictionary(g => g.Key, g => g.First(), OtterScriptSymbolComparer.Instance);
         }
     }

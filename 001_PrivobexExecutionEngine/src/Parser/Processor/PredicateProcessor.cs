@@ -16,7 +16,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
         /// <summary>
         /// A fresh instance per call means the stacks start empty.
         /// </summary>
-        public static Predicate ReadPredicate(TokenReader reader) => new PredicateProcessor(reader).ReadPredicate2();
+        public static Predicate ReadPredicate(TokenReader reader) => new PredicateProcessor(reader).ReadPredicate();
 
         private TokenReader reader;
         private Stack<Token> operatorStack = new Stack<Token>();
@@ -46,41 +46,41 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             }
             else if ((op.Text == "==") || (op.Text == "=") || (op.Text == "!=") || (op.Text == "&&") || (op.Text == "||"))
             {
-                var operand1 = this.resultStack.Pop();
-                var operand2 = this.resultStack.Pop();
+                var rightOperand = this.resultStack.Pop();
+                var leftOperand = this.resultStack.Pop();
 
                 if ((op.Text == "==") || (op.Text == "="))
                 {
-                    var o1 = operand2 as TruePredicate;
-                    var o2 = operand1 as TruePredicate;
+                    var left = leftOperand as TruePredicate;
+                    var right = rightOperand as TruePredicate;
 
-                    if ((o1 == null) || (o2 == null))
+                    if ((left == null) || (right == null))
                         throw new InvalidOperationException();
 
-                    this.resultStack.Push(new EqualityPredicate(o1.Value, o2.Value));
+                    this.resultStack.Push(new EqualityPredicate(left.Value, right.Value));
                 }
                 else if (op.Text == "!=")
                 {
-                    var o1 = operand2 as TruePredicate;
-                    var o2 = operand1 as TruePredicate;
+                    var left = leftOperand as TruePredicate;
+                    var right = rightOperand as TruePredicate;
 
-                    if ((o1 == null) || (o2 == null))
+                    if ((left == null) || (right == null))
                         throw new InvalidOperationException();
 
-                    this.resultStack.Push(new InequalityPredicate(o1.Value, o2.Value));
+                    this.resultStack.Push(new InequalityPredicate(left.Value, right.Value));
                 }
                 else if (op.Text == "&&")
                 {
-                    this.resultStack.Push(new AndPredicate(operand2, operand1));
+                    this.resultStack.Push(new AndPredicate(leftOperand, rightOperand));
                 }
                 else
                 {
-                    this.resultStack.Push(new OrPredicate(operand2, operand1));
+                    this.resultStack.Push(new OrPredicate(leftOperand, rightOperand));
                 }
             }
         }
 
-        private Predicate ReadPredicate2()
+        private Predicate ReadPredicate()
         {
             Token token;
 

@@ -54,13 +54,13 @@ namespace Privobex.ExecutionEngine.Parser.Processor
 
             // Stays null if a ScriptProcessorException aborts the parse, so the output then
             // carries no block.
-            ScopedStatementBlock c = null;
+            ScopedStatementBlock block = null;
 
             try
             {
                 // The top level has no closing brace, so reaching end of input is a normal finish
                 // here rather than an error.
-                c = processor.ProcessBlock(false);
+                block = processor.ProcessBlock(false);
             }
             catch (ScriptProcessorException ex)
             {
@@ -86,9 +86,9 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             // The option name must match exactly, including case, because Contains uses default
             // string equality. The null-conditional call covers an aborted parse.
             if (options.Contains("EvaluateStatementDescriptions"))
-                c?.SetEvaluateStatementDescriptionsRecursive(true);
+                block?.SetEvaluateStatementDescriptionsRecursive(true);
 
-            return new ScriptProcessorOutput(hasErrors ? null : c, processor.errors, options);
+            return new ScriptProcessorOutput(hasErrors ? null : block, processor.errors, options);
         }
 
         /// <summary>
@@ -122,9 +122,9 @@ namespace Privobex.ExecutionEngine.Parser.Processor
                     // Templates leave expectStatement unchanged. A null result, such as from an
                     // unknown token or a try without catch, adds nothing and leaves a new
                     // statement expected.
-                    if (next is NamedTemplate mt)
+                    if (next is NamedTemplate template)
                     {
-                        templates.Add(mt);
+                        templates.Add(template);
                     }
                     else if (next is Statement s)
                     {
@@ -812,13 +812,12 @@ namespace Privobex.ExecutionEngine.Parser.Processor
             {
                 TimeSpan? timeout = null;
 
-                int th;
-                if (int.TryParse(timeoutToken?.Text, out th))
+                if (int.TryParse(timeoutToken?.Text, out var seconds))
                 {
-                    if (th < 0)
+                    if (seconds < 0)
                         this.LogError("Timeout cannot be negative.", timeoutToken);
                     else
-                        timeout = TimeSpan.FromSeconds(th);
+                        timeout = TimeSpan.FromSeconds(seconds);
                 }
                 else
                 {

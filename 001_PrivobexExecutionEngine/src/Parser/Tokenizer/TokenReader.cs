@@ -213,9 +213,9 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
                 }
             }
 
-            var x = new Token(text.ToString(), TokenType.Unknown, lineNumber);
-            x.AddError(new ScriptErrorInfo(ScriptErrorLevel.Error, "Unexpected symbol: " + x.Text, lineNumber));
-            return x;
+            var token = new Token(text.ToString(), TokenType.Unknown, lineNumber);
+            token.AddError(new ScriptErrorInfo(ScriptErrorLevel.Error, "Unexpected symbol: " + token.Text, lineNumber));
+            return token;
         }
         private void OnTokenError(ScriptErrorEventArgs e)
         {

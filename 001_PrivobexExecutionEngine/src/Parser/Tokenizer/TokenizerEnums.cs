@@ -52,7 +52,7 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
         ForContextValue,
         ForEachKeyword,
         ForKeyword,
-        LogKeword,
+        LogKeyword,
         ParenthesizedValue,
         Predicate,
         TemplateArgumentDefaultValue,

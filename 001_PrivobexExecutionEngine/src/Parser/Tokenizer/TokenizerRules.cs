@@ -49,10 +49,10 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
 
                 new KeywordEvaluationRule("if", TokenizerState.Predicate),
                 new KeywordEvaluationRule("with", TokenizerState.WithKeyword),
-                new KeywordEvaluationRule("log-debug", TokenizerState.LogKeword),
-                new KeywordEvaluationRule("log-information", TokenizerState.LogKeword),
-                new KeywordEvaluationRule("log-warning", TokenizerState.LogKeword),
-                new KeywordEvaluationRule("log-error", TokenizerState.LogKeword),
+                new KeywordEvaluationRule("log-debug", TokenizerState.LogKeyword),
+                new KeywordEvaluationRule("log-information", TokenizerState.LogKeyword),
+                new KeywordEvaluationRule("log-warning", TokenizerState.LogKeyword),
+                new KeywordEvaluationRule("log-error", TokenizerState.LogKeyword),
 
                 new KeywordEvaluationRule("else"),
 
@@ -365,7 +365,7 @@ namespace Privobex.ExecutionEngine.Parser.Tokenizer
                 { TokenizerState.ParenthesizedValue, parenthesizedValueRules },
                 { TokenizerState.AsyncToken, asyncTokenRules },
                 { TokenizerState.TemplateArgumentDefaultValue, templateDefaultArgumentValueRules },
-                { TokenizerState.LogKeword, logExpressionTokenRules },
+                { TokenizerState.LogKeyword, logExpressionTokenRules },
                 { TokenizerState.ThrowMessage, throwMessageRules }
             };
         }
