@@ -13,7 +13,7 @@ namespace Privobex.Agents
         /// compatibility.
         /// </summary>
         internal static readonly Guid ProtocolGuid = new Guid("6CEBD24E-4AF7-4A13-B9AF-81D3DFC644BE");
-        internal static readonly int ProtocolVersion = 1000;
+        internal static readonly int ProtocolVersion = AgentProtocolVersions.Agent1;
         private bool disposed;
 
         protected AgentConnection(Stream stream)

@@ -3,7 +3,7 @@ namespace Privobex.Agents
     /// <summary>
     /// Protocol versions for Privobex Agents.
     /// </summary>
-    internal static class AgentProtocolVerisons
+    internal static class AgentProtocolVersions
     {
         /// <summary>
         /// Generation one protocol; values are spaced a thousand apart, leaving room between
