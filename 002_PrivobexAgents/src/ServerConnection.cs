@@ -40,7 +40,7 @@ namespace Privobex.Agents
             var writer = new BinaryWriter(headerBytes);
             writer.Write(ProtocolGuid.ToByteArray());
             // send our own "protocol" version
-            writer.Write(1000);
+            writer.Write(AgentProtocolVersions.Agent1);
             // and an unused number for backwards compatibility
             writer.Write(2000);
 
@@ -106,7 +106,7 @@ namespace Privobex.Agents
 
                     // Its meaning depends on the server version read next: a session id before 43,
                     // the protocol version from 43 onward.
-                    var mysteryValue = BitConverter.ToInt32(intBytes, 0);
+                    var sessionIdOrProtocolVersion = BitConverter.ToInt32(intBytes, 0);
 
                     var versionBytes = new byte[16];
                     if (await this.Stream.ReadBlockAsync(versionBytes, 0, versionBytes.Length, cts.Token).ConfigureAwait(false) != versionBytes.Length)
@@ -122,12 +122,12 @@ namespace Privobex.Agents
                     if (this.ServerVersion < new Version(43, 0, 0, 0))
                     {
                         // custom protocol, sessionId
-                        this.SessionId = mysteryValue;
-                        this.ProtocolVersion = 1000;
+                        this.SessionId = sessionIdOrProtocolVersion;
+                        this.ProtocolVersion = AgentProtocolVersions.Agent1;
                     }
                     else
                     {
-                        this.ProtocolVersion = mysteryValue;
+                        this.ProtocolVersion = sessionIdOrProtocolVersion;
                     }
 
                     if (mode == AgentEncryptionMode.Aes)
@@ -243,7 +243,7 @@ namespace Privobex.Agents
                 var agentMessage = this.messageFormatter.GetIncomingMessage(new MemoryStream(messageBuffer.GetBuffer(), 0, (int)messageBuffer.Length, false));
                 // Protocol 1000 messages get the agent type byte placed in front of the data, so
                 // callers see one uniform layout.
-                if (this.ProtocolVersion == 1000)
+                if (this.ProtocolVersion == AgentProtocolVersions.Agent1)
                 {
                     var msgData = new MemoryStream((int)agentMessage.MessageData.Length + 1);
                     msgData.WriteByte((byte)agentMessage.AgentType);

@@ -12,7 +12,7 @@ namespace Privobex.Agents.Commands
     {
         public override Task<HostedAgentStatus> GetResponseAsync()
         {
-            var list = new List<AssemblyName>();
+            var assemblies = new List<AssemblyName>();
             var files = new List<HostedAgentFile>();
             string rootPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             foreach (var fullName in Directory.EnumerateFiles(rootPath, "*", SearchOption.AllDirectories))
@@ -23,11 +23,11 @@ namespace Privobex.Agents.Commands
                 {
                     var name = TryGetAssemblyName(fullName);
                     if (name != null)
-                        list.Add(name);
+                        assemblies.Add(name);
                 }
 
-                var f = new FileInfo(fullName);
-                files.Add(new HostedAgentFile(GetRelativeName(fullName), f.Length, f.LastWriteTimeUtc));
+                var fileInfo = new FileInfo(fullName);
+                files.Add(new HostedAgentFile(GetRelativeName(fullName), fileInfo.Length, fileInfo.LastWriteTimeUtc));
             }
 
             // Ordinal sorting gives a stable culture-independent order, so the digest computed
@@ -36,10 +36,9 @@ namespace Privobex.Agents.Commands
 
             string GetRelativeName(string fullName)
             {
-                var root = rootPath;
-                // Strips the root prefix and any leading separator and normalises to '/'; for
+                                // Strips the root prefix and any leading separator and normalises to '/'; for
                 // example "C:\app\lib\x.dll" under "C:\app" becomes "lib/x.dll".
-                return fullName.Substring(root.Length, fullName.Length - root.Length).Trim(new[] { '/', '\\' }).Replace('\\', '/');
+                return fullName.Substring(rootPath.Length, fullName.Length - rootPath.Length).Trim(new[] { '/', '\\' }).Replace('\\', '/');
             }
 
             var extensions = new List<AgentExtensionInfo>();
@@ -50,13 +49,13 @@ namespace Privobex.Agents.Commands
             {
                 foreach (var fullName in Directory.EnumerateFiles(path))
                 {
-                    var f = new FileInfo(fullName);
-                    extensions.Add(new AgentExtensionInfo(Path.GetFileName(fullName), f.Length, File.GetLastWriteTimeUtc(fullName)));
+                    var fileInfo = new FileInfo(fullName);
+                    extensions.Add(new AgentExtensionInfo(Path.GetFileName(fullName), fileInfo.Length, File.GetLastWriteTimeUtc(fullName)));
                 }
             }
 
 
-            return Task.FromResult(new HostedAgentStatus(list, extensions, files, ComputeDigest(rootPath, files)));
+            return Task.FromResult(new HostedAgentStatus(assemblies, extensions, files, ComputeDigest(rootPath, files)));
         }
 
         protected override void Serialize(Stream stream) { }
@@ -100,16 +99,16 @@ namespace Privobex.Agents.Commands
         public override HostedAgentStatus DeserializeResponse(Stream stream)
         {
             using var reader = new BinaryReader(stream, System.Text.Encoding.UTF8, true);
-            var c = reader.ReadInt32();
-            var names = new AssemblyName[c];
-            for (int i = 0; i < c; i++)
+            var count = reader.ReadInt32();
+            var names = new AssemblyName[count];
+            for (int i = 0; i < count; i++)
             {
                 names[i] = new AssemblyName(reader.ReadString());
             }
 
-            c = reader.ReadInt32();
-            var extensions = new AgentExtensionInfo[c];
-            for (int i = 0; i < c; i++)
+            count = reader.ReadInt32();
+            var extensions = new AgentExtensionInfo[count];
+            for (int i = 0; i < count; i++)
             {
                 var name = reader.ReadString();
                 var size = reader.ReadInt64();
@@ -120,14 +119,14 @@ namespace Privobex.Agents.Commands
             // assemblies and extensions.
             try
             {
-                c = reader.ReadInt32();
+                count = reader.ReadInt32();
             }
             catch
             {
                 return new HostedAgentStatus(Array.AsReadOnly(names), extensions);
             }
-            var hostFiles = new HostedAgentFile[c];
-            for (int i = 0; i < c; i++)
+            var hostFiles = new HostedAgentFile[count];
+            for (int i = 0; i < count; i++)
             {
                 var name = reader.ReadString();
                 var size = reader.ReadInt64();

@@ -153,12 +153,12 @@ internal static class CommandResponseProcessor
     /// </summary>
     private static Exception DeserializeException(Stream stream, bool canceled)
     {
-        using var r = new BinaryReader(stream, Encoding.UTF8, true);
-        var message = r.ReadString();
+        using var reader = new BinaryReader(stream, Encoding.UTF8, true);
+        var message = reader.ReadString();
         var ex = canceled ? new OperationCanceledException(message) : (Exception)new InvalidOperationException(message);
         if (stream.Position < stream.Length)
         {
-            var details = r.ReadString();
+            var details = reader.ReadString();
             ex.Data["RemoteMessage"] = details;
         }
 

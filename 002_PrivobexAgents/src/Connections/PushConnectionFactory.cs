@@ -27,7 +27,7 @@ namespace Privobex.Agents.Connections
                 connection.StartProcessingIncomingMessages();
                 // The context command is sent only to agents at protocol version 2000 or later
                 // that are not Classic; others get the bare connection.
-                if (connection.ProtocolVersion >= 2000 && client.AgentType != AgentType.Classic)
+                if (connection.ProtocolVersion >= AgentProtocolVersions.Agent2 && client.AgentType != AgentType.Classic)
                 {
                     await connection.ExecuteCommandAsync(
                         new SetConnectionContextCommand

@@ -43,8 +43,7 @@ namespace Privobex.Agents.PowerShell.Hosting
 
         private void OnDataAvailable(byte[] data)
         {
-            var ev = this.DataAvailable;
-            ev?.Invoke(this, new JobDataEventArgs(data));
+            this.DataAvailable?.Invoke(this, new JobDataEventArgs(data));
         }
 
         private async Task<byte[]> ExecuteJobAsync()

@@ -35,8 +35,7 @@ namespace Privobex.Agents.PowerShell.Hosting
 
         private void OnDataAvailable(JobDataEventArgs e)
         {
-            var ev = this.DataAvailable;
-            ev?.Invoke(this, e);
+            this.DataAvailable?.Invoke(this, e);
         }
     }
 }
