@@ -1375,19 +1375,19 @@ namespace Privobex.ExecutionEngine.Executer
             {
                 // propagate assigned outer variables to calling frame
                 var parentFrame = this.callStack.Peek();
-                foreach (var var in frame.EnumerateVariables())
+                foreach (var variable in frame.EnumerateVariables())
                 {
-                    if (var.AssignToVariable != null)
+                    if (variable.AssignToVariable != null)
                     {
                         // The frame is already off the stack, so the target is resolved among
                         // outer frames and globals. A match that is not an
                         // ExecutionOnlyRuntimeVariable is not updated; a new variable is created
                         // in the parent frame instead.
-                        var existing = await this.ResolveVariable(var.AssignToVariable).ConfigureAwait(false) as ExecutionOnlyRuntimeVariable;
+                        var existing = await this.ResolveVariable(variable.AssignToVariable).ConfigureAwait(false) as ExecutionOnlyRuntimeVariable;
                         if (existing == null)
-                            parentFrame.CreateVariable(new ExecutionOnlyRuntimeVariable(var.AssignToVariable, var.Value));
+                            parentFrame.CreateVariable(new ExecutionOnlyRuntimeVariable(variable.AssignToVariable, variable.Value));
                         else
-                            existing.SetValue(var.Value);
+                            existing.SetValue(variable.Value);
                     }
                 }
             }
@@ -1539,8 +1539,8 @@ namespace Privobex.ExecutionEngine.Executer
             }
             public async Task<RuntimeValue?> GetVariableValueAsync(RuntimeVariableName variableName)
             {
-                var var = await this.executer.ResolveVariable(variableName, this).ConfigureAwait(false);
-                return var?.GetValue();
+                var variable = await this.executer.ResolveVariable(variableName, this).ConfigureAwait(false);
+                return variable?.GetValue();
             }
             public void SetVariableValue(RuntimeVariableName variableName, RuntimeValue variableValue)
             {
