@@ -75,17 +75,17 @@ namespace TordeLin
         {
             try
             {
-                using (var r = PackageRegistry.GetRegistry(false))
+                using (var registry = PackageRegistry.GetRegistry(false))
                 {
                     // The lock is held only while the installed list is read.
-                    await r.LockAsync().ConfigureAwait(false);
-                    var regs = await r.GetInstalledPackagesAsync().ConfigureAwait(false);
+                    await registry.LockAsync().ConfigureAwait(false);
+                    var installedPackages = await registry.GetInstalledPackagesAsync().ConfigureAwait(false);
                     // Group and name are both matched without regard to case.
-                    var reg = regs.FirstOrDefault(p => string.Equals(p.Group, "PrivobexReleases", StringComparison.OrdinalIgnoreCase) && string.Equals(p.Name, "DesktopHub", StringComparison.OrdinalIgnoreCase));
-                    await r.UnlockAsync().ConfigureAwait(false);
+                    var hubPackage = installedPackages.FirstOrDefault(p => string.Equals(p.Group, "PrivobexReleases", StringComparison.OrdinalIgnoreCase) && string.Equals(p.Name, "DesktopHub", StringComparison.OrdinalIgnoreCase));
+                    await registry.UnlockAsync().ConfigureAwait(false);
 
-                    if (!string.IsNullOrWhiteSpace(reg?.Version))
-                        return UniversalPackageVersion.Parse(reg.Version);
+                    if (!string.IsNullOrWhiteSpace(hubPackage?.Version))
+                        return UniversalPackageVersion.Parse(hubPackage.Version);
                 }
             }
             catch { }

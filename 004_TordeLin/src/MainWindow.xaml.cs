@@ -29,15 +29,15 @@ namespace TordeLin
         {
             // The outgoing page's bindings are cleared so it stops tracking its sources after it
             // is replaced.
-            if (mainFrame.Content is FrameworkElement oldFe)
-                System.Windows.Data.BindingOperations.ClearAllBindings(oldFe);
+            if (mainFrame.Content is FrameworkElement oldPage)
+                System.Windows.Data.BindingOperations.ClearAllBindings(oldPage);
 
-            if (page is FrameworkElement fe)
+            if (page is FrameworkElement element)
             {
                 // MainPage keeps its own layout; every other page gets 50px side margins and a
                 // 20px top margin.
                 if (!(page is Pages.MainPage))
-                    fe.Margin = new Thickness(50, 20, 50, 0);
+                    element.Margin = new Thickness(50, 20, 50, 0);
             }
 
             mainFrame.Content = page;

@@ -15,12 +15,12 @@ namespace TordeLin.Pages
 
         private void ConfigureConnectionString_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new ConnectionStringDialog { Owner = Application.Current.MainWindow };
+            var dialog = new ConnectionStringDialog { Owner = Application.Current.MainWindow };
             // Choosing an explicit connection turns off the SQL Express install. Cancelling leaves
             // both settings as they were.
-            if (dlg.ShowDialog() == true)
+            if (dialog.ShowDialog() == true)
             {
-                InstallSettings.Instance.ConnectionString = dlg.ConnectionString;
+                InstallSettings.Instance.ConnectionString = dialog.ConnectionString;
                 InstallSettings.Instance.InstallSqlExpress = false;
             }
         }

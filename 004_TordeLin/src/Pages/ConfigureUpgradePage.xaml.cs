@@ -51,10 +51,10 @@ namespace TordeLin.Pages
 
         private void ConfigureConnectionString_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new ConnectionStringDialog { Owner = Application.Current.MainWindow };
-            if (dlg.ShowDialog() == true)
+            var dialog = new ConnectionStringDialog { Owner = Application.Current.MainWindow };
+            if (dialog.ShowDialog() == true)
             {
-                InstallSettings.Instance.ConnectionString = dlg.ConnectionString;
+                InstallSettings.Instance.ConnectionString = dialog.ConnectionString;
             }
         }
     }

@@ -55,10 +55,10 @@ namespace TordeLin.Pages
 
             foreach (var line in lines)
             {
-                var m = MessageLevelRegex.Match(line);
-                if (m.Success)
+                var match = MessageLevelRegex.Match(line);
+                if (match.Success)
                 {
-                    switch (m.Groups[1].Value)
+                    switch (match.Groups[1].Value)
                     {
                         case "DEBUG":
                             brush = Brushes.DarkGray;

@@ -131,14 +131,14 @@ namespace TordeLin.Pages
             error.AppendLine();
             error.AppendLine(product.ScrapeError);
 
-            var dlg = new ViewErrorDialog
+            var dialog = new ViewErrorDialog
             {
                 Owner = Application.Current.MainWindow,
                 Heading = "There was an error attempting to gather settings from the current installation of " + product.Name + ":",
                 ErrorMessage = error.ToString()
             };
 
-            dlg.ShowDialog();
+            dialog.ShowDialog();
         }
 
         private void CreateOfflineInstaller_Click(object sender, RoutedEventArgs e)

@@ -30,7 +30,7 @@ namespace TordeLin.Pages
         }
         public object ContentPanel
         {
-            get { return (object)this.GetValue(ContentPanelProperty); }
+            get { return this.GetValue(ContentPanelProperty); }
             set { this.SetValue(ContentPanelProperty, value); }
         }
     }

@@ -34,22 +34,22 @@ namespace TordeLin.Pages
         /// </summary>
         private void ChangeSettings_Button(object sender, RoutedEventArgs e)
         {
-            var dlg = new SharedConfigEditorDialog
+            var dialog = new SharedConfigEditorDialog
             {
                 Owner = Application.Current.MainWindow,
                 ConfigFile = new SharedConfigFileViewModel(this.ConfigFile)
             };
 
-            if(dlg.ShowDialog() ?? false)
+            if(dialog.ShowDialog() ?? false)
             {
                 // Only these four fields are copied back on OK, and nothing is copied when
                 // ConfigFile is null.
                 if(this.ConfigFile != null)
                 {
-                    this.ConfigFile.ConnectionString = dlg.ConfigFile.ConnectionString;
-                    this.ConfigFile.EncryptionKey = dlg.ConfigFile.EncryptionKey;
-                    this.ConfigFile.WebServerEnabled = dlg.ConfigFile.WebServerEnabled;
-                    this.ConfigFile.WebServerUrls = dlg.ConfigFile.WebServerUrls;
+                    this.ConfigFile.ConnectionString = dialog.ConfigFile.ConnectionString;
+                    this.ConfigFile.EncryptionKey = dialog.ConfigFile.EncryptionKey;
+                    this.ConfigFile.WebServerEnabled = dialog.ConfigFile.WebServerEnabled;
+                    this.ConfigFile.WebServerUrls = dialog.ConfigFile.WebServerUrls;
                 }
             }
         }
