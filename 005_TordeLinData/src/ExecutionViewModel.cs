@@ -38,13 +38,13 @@ namespace TordeLin.Data
         {
             get
             {
-                using (var sw = new StringWriter())
+                using (var writer = new StringWriter())
                 {
                     // Rebuilds the full log on every read by writing it through a StringWriter, so
                     // each access repeats the work; callers that show it more than once should
                     // keep the result.
-                    RompDeploymentEngine.WriteExecutionLog(this.Id, sw);
-                    return sw.ToString();
+                    RompDeploymentEngine.WriteExecutionLog(this.Id, writer);
+                    return writer.ToString();
                 }
             }
         }

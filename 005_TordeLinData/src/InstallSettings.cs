@@ -56,13 +56,13 @@ namespace TordeLin.Data
             {
                 try
                 {
-                    var b = new SqlConnectionStringBuilder(this.ConnectionString);
+                    var builder = new SqlConnectionStringBuilder(this.ConnectionString);
                     // Only a non-empty password is masked; other strings are returned unchanged,
                     // and unparsable ones become "<ERROR>".
-                    if (!string.IsNullOrEmpty(b.Password))
+                    if (!string.IsNullOrEmpty(builder.Password))
                     {
-                        b.Password = "<redacted>";
-                        return b.ToString();
+                        builder.Password = "<redacted>";
+                        return builder.ToString();
                     }
                     else
                     {
@@ -170,7 +170,7 @@ namespace TordeLin.Data
                 {
                     return "Could not connect to database: " + ex.Message;
                 }
-                async System.Threading.Tasks.Task<object> fo(string query, string databaseNameParameter = null)
+                async System.Threading.Tasks.Task<object> queryScalarAsync(string query, string databaseNameParameter = null)
                 {
                     using (var cmd = new SqlCommand(query, conn))
                     {
@@ -182,18 +182,18 @@ namespace TordeLin.Data
 
                 // DB_ID returns NULL for a missing database, so creation rights are needed;
                 // otherwise the user must own the existing one.
-                if (Convert.IsDBNull(await fo("SELECT DB_ID(@databaseName)", this.DatabaseName ?? string.Empty)))
+                if (Convert.IsDBNull(await queryScalarAsync("SELECT DB_ID(@databaseName)", this.DatabaseName ?? string.Empty)))
                 {
                     // Both role checks yield NULL when unknown; anything but true is treated as
                     // lacking rights.
-                    if (await fo("SELECT CAST(IS_SRVROLEMEMBER('dbcreator') AS BIT)") as bool? != true)
+                    if (await queryScalarAsync("SELECT CAST(IS_SRVROLEMEMBER('dbcreator') AS BIT)") as bool? != true)
                         return $"Database {this.DatabaseName} does not exist and the current user does not have the privileges required to create it.";
                 }
                 else
                 {
                     // Ownership is checked in the target database, not the connection's default one.
                     await conn.ChangeDatabaseAsync(this.DatabaseName);
-                    if (await fo("SELECT CAST(IS_MEMBER('db_owner') AS BIT)") as bool? != true)
+                    if (await queryScalarAsync("SELECT CAST(IS_MEMBER('db_owner') AS BIT)") as bool? != true)
                         return "Installation requires dbo privileges.";
                 }
                 return string.Empty;

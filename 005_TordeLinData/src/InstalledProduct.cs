@@ -139,7 +139,7 @@ namespace TordeLin.Data
         }
         public string UpgradeButtonText => this.UpgradeAvailable ? Resources.Upgrade : Resources.Downgrade;
         public UniversalPackageVersion InstalledVersion { get; }
-        public WrappedVersion InstalledVersionDisplay => (WrappedVersion)(UniversalPackageVersion)this.InstalledVersion;
+        public WrappedVersion InstalledVersionDisplay => (WrappedVersion)this.InstalledVersion;
         public bool LegacyInstaller { get; }
         public bool CanUninstall => !this.LegacyInstaller;
 
@@ -182,10 +182,10 @@ namespace TordeLin.Data
                     {
                         Pooling = false
                     };
-                    using (var _conn = new SqlConnection(newConn.ToString()))
+                    using (var conn = new SqlConnection(newConn.ToString()))
                     {
-                        _conn.Open();
-                        using (var cmd = new SqlCommand("SELECT [Value_Text] FROM [Configuration] WHERE [Key_Name] = @keyName", _conn))
+                        conn.Open();
+                        using (var cmd = new SqlCommand("SELECT [Value_Text] FROM [Configuration] WHERE [Key_Name] = @keyName", conn))
                         {
                             cmd.Parameters.AddWithValue("@keyName", key);
                             return cmd.ExecuteScalar()?.ToString();
