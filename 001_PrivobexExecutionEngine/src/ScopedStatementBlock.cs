@@ -74,8 +74,8 @@ namespace Privobex.ExecutionEngine
             this.EvaluateStatementDescriptions = value;
             foreach (var s in this.statements)
             {
-                foreach (var s2 in s.EnumerateChildScopes())
-                    s2.SetEvaluateStatementDescriptionsRecursive(value);
+                foreach (var childScope in s.EnumerateChildScopes())
+                    childScope.SetEvaluateStatementDescriptionsRecursive(value);
             }
 
             foreach (var t in this.templates)
@@ -142,10 +142,10 @@ namespace Privobex.ExecutionEngine
             foreach (var s in scope.Statements)
             {
                 yield return s;
-                foreach (var b in s.EnumerateChildScopes())
+                foreach (var childScope in s.EnumerateChildScopes())
                 {
-                    foreach (var b2 in EnumerateStatementsInternal(b))
-                        yield return b2;
+                    foreach (var childStatement in EnumerateStatementsInternal(childScope))
+                        yield return childStatement;
                 }
             }
         }

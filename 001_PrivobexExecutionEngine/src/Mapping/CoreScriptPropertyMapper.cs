@@ -147,9 +147,9 @@ namespace Privobex.ExecutionEngine.Mapping
             // Defaults are applied before named arguments, so an explicit argument overwrites its
             // default; defaults are never added to the hash.
             var defaults = GetPropertiesWithDefaults(targetProperties);
-            foreach (var set in defaults)
+            foreach (var propertyDefault in defaults)
             {
-                await this.SetPropertyValueAsync(target, variableContext, set.Item2, set.Item1).ConfigureAwait(false);
+                await this.SetPropertyValueAsync(target, variableContext, propertyDefault.Item2, propertyDefault.Item1).ConfigureAwait(false);
             }
 
             foreach (var arg in action.Arguments)
@@ -225,9 +225,9 @@ namespace Privobex.ExecutionEngine.Mapping
 
             var targetProperties = this.GetTargetProperties(target.GetType());
             var defaults = GetPropertiesWithDefaults(targetProperties);
-            foreach (var set in defaults)
+            foreach (var propertyDefault in defaults)
             {
-                await this.SetPropertyValueAsync(target, variableContext, set.Item2, set.Item1).ConfigureAwait(false);
+                await this.SetPropertyValueAsync(target, variableContext, propertyDefault.Item2, propertyDefault.Item1).ConfigureAwait(false);
             }
 
             foreach (var argument in arguments)

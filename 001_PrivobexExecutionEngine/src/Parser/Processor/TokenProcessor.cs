@@ -672,11 +672,11 @@ namespace Privobex.ExecutionEngine.Parser.Processor
         /// </summary>
         private SetContextStatement ProcessSetContextBlock()
         {
-            var context = this.reader.Read();
-            Ensure(context, "Expected context type.", TokenType.String);
+            var contextType = this.reader.Read();
+            Ensure(contextType, "Expected context type.", TokenType.String);
 
-            var set = this.reader.Read();
-            Ensure(set, "Expected context value.", TokenType.String);
+            var contextValue = this.reader.Read();
+            Ensure(contextValue, "Expected context value.", TokenType.String);
 
             Ensure(this.reader.Read(), "Expected {", TokenType.BeginBlock);
 
@@ -684,7 +684,7 @@ namespace Privobex.ExecutionEngine.Parser.Processor
 
             // string.IsInterned returns the shared instance when one exists; otherwise the text is
             // used as read.
-            return new SetContextStatement(string.IsInterned(context.Text) ?? context.Text, set.Text, block);
+            return new SetContextStatement(string.IsInterned(contextType.Text) ?? contextType.Text, contextValue.Text, block);
         }
         /// <summary>
         /// Parses with, followed by a comma-separated list of directives, each a flag optionally
